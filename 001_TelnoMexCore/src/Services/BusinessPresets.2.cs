@@ -12,27 +12,6 @@ namespace TelnoMex.Core.Services;
 /// </summary>
 public static class BusinessPresets
 {
-    /// <summary>
-    /// A starting catalog. Prices are per unit: for loose-weight items
-    /// the displayed price is per kilogram, for the rest it is per piece.
-    /// </summary>
-    public readonly record struct SampleItem(string Name,
-                                             string? Category,
-                                             string Unit,
-                                             decimal Price,
-                                             decimal Mrp,
-                                             decimal Cost,
-                                             decimal TaxPercent,
-                                             string? HsnCode,
-                                             string? Brand = null,
-                                             string? Size = null,
-                                             string? Color = null,
-                                             string? Model = null,
-                                             int WarrantyMonths = 0,
-                                             bool IsLooseWeight = false,
-                                             bool TracksImei = false,
-                                             string? GstCategory = null);
-
     public static readonly BusinessPreset[] All = new[]
     {
         new BusinessPreset(
@@ -41,10 +20,10 @@ public static class BusinessPresets
             "General retail: stationery, hardware, gifts, cosmetics, footwear, toys, electricals.",
             new[] { "General", "Stationery", "Gifts", "Cosmetics", "Hardware", "Electricals", "Toys", "Footwear" },
             new[] { "Nos", "Pcs", "Box", "Pkt", "Set", "Pair", "Dozen" },
-            barcodeFirstEntry: true,
-            defaultTaxPercent: 18m,
-            perishableTracking: false,
-            samples: new[]
+            PricesIncludeTax: true,
+            DefaultTax: 18m,
+            WeighScale: false,
+            Samples: new[]
             {
                 new SampleItem("Ball Pen Blue", "Stationery", "Nos", 10m, 10m, 6m, 18m, "9608"),
                 new SampleItem("A4 Notebook 200 Pages", "Stationery", "Nos", 85m, 90m, 60m, 12m, "4820"),
@@ -60,18 +39,18 @@ public static class BusinessPresets
             new[] { "Grocery", "Rice & Pulses", "Oil & Ghee", "Spices", "Snacks", "Beverages",
                     "Dairy", "Personal Care", "Household", "Fruits & Vegetables" },
             new[] { "Nos", "Kg", "g", "Ltr", "ml", "Pkt", "Box" },
-            barcodeFirstEntry: true,
-            defaultTaxPercent: 5m,
-            perishableTracking: true,
-            samples: new[]
+            PricesIncludeTax: true,
+            DefaultTax: 5m,
+            WeighScale: true,
+            Samples: new[]
             {
-                new SampleItem("Sona Masoori Rice (Loose)", "Rice & Pulses", "Kg", 62m, 65m, 52m, 0m, "1006", IsLooseWeight: true),
-                new SampleItem("Toor Dal (Loose)", "Rice & Pulses", "Kg", 140m, 150m, 120m, 0m, "0713", IsLooseWeight: true),
+                new SampleItem("Sona Masoori Rice (Loose)", "Rice & Pulses", "Kg", 62m, 65m, 52m, 0m, "1006", Weighed: true),
+                new SampleItem("Toor Dal (Loose)", "Rice & Pulses", "Kg", 140m, 150m, 120m, 0m, "0713", Weighed: true),
                 new SampleItem("Sunflower Oil 1L", "Oil & Ghee", "Nos", 145m, 165m, 128m, 5m, "1512"),
                 new SampleItem("Tea Powder 250g", "Beverages", "Nos", 135m, 145m, 112m, 5m, "0902"),
                 new SampleItem("Milk 500ml", "Dairy", "Nos", 28m, 28m, 25m, 0m, "0401"),
                 new SampleItem("Bath Soap 100g", "Personal Care", "Nos", 38m, 42m, 30m, 18m, "3401"),
-                new SampleItem("Onion", "Fruits & Vegetables", "Kg", 40m, 40m, 30m, 0m, "0703", IsLooseWeight: true),
+                new SampleItem("Onion", "Fruits & Vegetables", "Kg", 40m, 40m, 30m, 0m, "0703", Weighed: true),
             }),
 
         new BusinessPreset(
@@ -81,16 +60,16 @@ public static class BusinessPresets
             new[] { "Men's Wear", "Women's Wear", "Kids Wear", "Sarees", "Dress Materials",
                     "Innerwear", "Fabric (Metre)", "Accessories" },
             new[] { "Pcs", "Mtr", "Set", "Pair" },
-            barcodeFirstEntry: true,
-            defaultTaxPercent: 5m,
-            perishableTracking: false,
-            samples: new[]
+            PricesIncludeTax: true,
+            DefaultTax: 5m,
+            WeighScale: false,
+            Samples: new[]
             {
-                new SampleItem("Cotton Formal Shirt", "Men's Wear", "Pcs", 799m, 999m, 450m, 5m, "6205", Brand: "Pririno", Size: "M", Color: "White", GstCategory: "Cotton"),
-                new SampleItem("Cotton Formal Shirt", "Men's Wear", "Pcs", 799m, 999m, 450m, 5m, "6205", Brand: "Pririno", Size: "L", Color: "White", GstCategory: "Cotton"),
-                new SampleItem("Cotton Formal Shirt", "Men's Wear", "Pcs", 799m, 999m, 450m, 5m, "6205", Brand: "Pririno", Size: "XL", Color: "White", GstCategory: "Cotton"),
-                new SampleItem("Silk Saree", "Sarees", "Pcs", 2499m, 2999m, 1600m, 5m, "5007", Color: "Maroon", GstCategory: "Silk"),
-                new SampleItem("Shirting Fabric", "Fabric (Metre)", "Mtr", 180m, 220m, 110m, 5m, "5208", GstCategory: "Cotton"),
+                new SampleItem("Cotton Formal Shirt", "Men's Wear", "Pcs", 799m, 999m, 450m, 5m, "6205", Brand: "Pririno", Size: "M", Color: "White", Material: "Cotton"),
+                new SampleItem("Cotton Formal Shirt", "Men's Wear", "Pcs", 799m, 999m, 450m, 5m, "6205", Brand: "Pririno", Size: "L", Color: "White", Material: "Cotton"),
+                new SampleItem("Cotton Formal Shirt", "Men's Wear", "Pcs", 799m, 999m, 450m, 5m, "6205", Brand: "Pririno", Size: "XL", Color: "White", Material: "Cotton"),
+                new SampleItem("Silk Saree", "Sarees", "Pcs", 2499m, 2999m, 1600m, 5m, "5007", Color: "Maroon", Material: "Silk"),
+                new SampleItem("Shirting Fabric", "Fabric (Metre)", "Mtr", 180m, 220m, 110m, 5m, "5208", Material: "Cotton"),
                 new SampleItem("Kids T-Shirt", "Kids Wear", "Pcs", 299m, 349m, 160m, 5m, "6109", Size: "4-5Y", Color: "Blue"),
             }),
 
@@ -101,16 +80,16 @@ public static class BusinessPresets
             new[] { "Smartphones", "Feature Phones", "Tablets", "Chargers & Cables",
                     "Earphones", "Covers & Guards", "Power Banks", "Service" },
             new[] { "Nos", "Pcs", "Set" },
-            barcodeFirstEntry: true,
-            defaultTaxPercent: 18m,
-            perishableTracking: false,
-            samples: new[]
+            PricesIncludeTax: true,
+            DefaultTax: 18m,
+            WeighScale: false,
+            Samples: new[]
             {
-                new SampleItem("Smartphone 8GB/128GB", "Smartphones", "Nos", 18999m, 19999m, 16500m, 18m, "8517", Brand: "Samsung", Model: "Galaxy M35", WarrantyMonths: 12, TracksImei: true),
-                new SampleItem("Smartphone 6GB/128GB", "Smartphones", "Nos", 13999m, 14999m, 12100m, 18m, "8517", Brand: "Redmi", Model: "Note 13", WarrantyMonths: 12, TracksImei: true),
-                new SampleItem("Fast Charger 25W Type-C", "Chargers & Cables", "Nos", 899m, 1299m, 520m, 18m, "8504", Brand: "Samsung", WarrantyMonths: 6),
+                new SampleItem("Smartphone 8GB/128GB", "Smartphones", "Nos", 18999m, 19999m, 16500m, 18m, "8517", Brand: "Samsung", Model: "Galaxy M35", Warranty: 12, Serial: true),
+                new SampleItem("Smartphone 6GB/128GB", "Smartphones", "Nos", 13999m, 14999m, 12100m, 18m, "8517", Brand: "Redmi", Model: "Note 13", Warranty: 12, Serial: true),
+                new SampleItem("Fast Charger 25W Type-C", "Chargers & Cables", "Nos", 899m, 1299m, 520m, 18m, "8504", Brand: "Samsung", Warranty: 6),
                 new SampleItem("Tempered Glass", "Covers & Guards", "Nos", 199m, 299m, 40m, 18m, "7007"),
-                new SampleItem("Wireless Earbuds", "Earphones", "Nos", 1499m, 2999m, 900m, 18m, "8518", Brand: "boAt", WarrantyMonths: 12),
+                new SampleItem("Wireless Earbuds", "Earphones", "Nos", 1499m, 2999m, 900m, 18m, "8518", Brand: "boAt", Warranty: 12),
             }),
     };
 

@@ -25,7 +25,7 @@ public static class QuotationService
     public static async Task<Quotation> SaveAsync(AppDbContext db, QuoteInput input, Actor actor)
     {
         // Pricing skips the stock check because a quotation reserves or moves no stock.
-        var (items, calc, r, billing, shop) = await SaleService.PriceAsync(db, input.Lines, input.BillDiscount, input.IsInterState, actor, requireStock: false);
+        var (items, calc, r, billing, shop) = await SaleService.PriceAsync(db, input.Lines, input.BillDiscount, input.IsInterState, actor, requireSerials: false);
 
         Customer? customer = null;
         // Customer rows are read untracked; only their values are copied onto the quotation.

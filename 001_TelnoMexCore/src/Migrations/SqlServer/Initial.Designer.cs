@@ -9,6 +9,8 @@ using TelnoMex.Core.Data;
 
 namespace TelnoMex.Core.Migrations.SqlServer
 {
+    [DbContext(typeof(SqlServerAppDbContext))]
+    [Migration("20261102181405_Initial")]
     public partial class Initial : Migration
     {
     }
