@@ -32,6 +32,7 @@ public sealed class AppHost : IAsyncLifetime
         };
         start.Environment["TELNOMEX_DATA"] = DataDir;
         start.Environment.Remove("QUPOS_HOSTED");
+        start.Environment.Remove("QUPOS_POSTGRES");
         _server = Process.Start(start)!;
         _server.OutputDataReceived += (_, _) => { };
         _server.ErrorDataReceived += (_, _) => { };

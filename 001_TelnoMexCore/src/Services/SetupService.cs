@@ -32,8 +32,10 @@ public static class SetupService
     {
         var joiningExisting = false;
         var draft = config.Current;
-        // Any value other than "SqlServer" falls back to SQLite.
-        draft.Provider = req.Provider == "SqlServer" ? "SqlServer" : "Sqlite";
+        // Any value other than "SqlServer" falls back to SQLite; QUPOS_POSTGRES keeps PostgreSQL
+        // (AppConfig.ApplyEnvironment).
+        if (!draft.IsPostgres)
+            draft.Provider = req.Provider == "SqlServer" ? "SqlServer" : "Sqlite";
         if (draft.IsSqlServer)
         {
             draft.SqlServer = req.SqlServer ?? new SqlServerOptions();

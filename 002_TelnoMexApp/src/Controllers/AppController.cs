@@ -77,4 +77,15 @@ public sealed class AppController : ControllerBase
         _config.Update(c => c.LastSeenVersion = AppServer.Version);
         return NoContent();
     }
+
+    /// <summary>Installs a licence key; any signed-in user may, and it stays open after the trial.</summary>
+    [Authorize]
+    [HttpPost("activate")]
+    public object Activate(ActivateRequest req)
+    {
+        var (ok, message, _) = _license.Activate(req.Key);
+        return new { ok, message };
+    }
+
+    public sealed record ActivateRequest(string Key);
 }

@@ -47,7 +47,7 @@ public sealed class CustomersController(AppDbContext db) : ControllerBase
             throw new AppException("A customer with this phone number already exists.", 409);
         // Zero or null points are allowed from cashiers, since those only give the default of
         // zero.
-        if (input.Points is > 0 && User.ToActor().Role == UserRole.Cashier)
+        if (input.Points is > 0 && User.ToActor().Role == UserRole.User)
             throw new AppException("Only an admin can change loyalty points.", 403);
         var c = new Customer
         {
@@ -75,7 +75,7 @@ public sealed class CustomersController(AppDbContext db) : ControllerBase
         if (input.Points is { } pts && pts != c.Points)
         {
             var actor = User.ToActor();
-            if (actor.Role == UserRole.Cashier)
+            if (actor.Role == UserRole.User)
                 throw new AppException("Only an admin can change loyalty points.", 403);
             // The audit entry is written before the change, so it records the old value next to
             // the clamped new one.
@@ -133,7 +133,7 @@ public sealed class CustomersController(AppDbContext db) : ControllerBase
         // Only final sales are listed. Their ids feed the Adjust lookup below, so that query only
         // reaches payments on this customer's own sales.
         var sales = await db.Sales.AsNoTracking()
-            .Where(s => s.CustomerId == id && s.Status == SaleStatus.Final)
+            .Where(s => s.CustomerId == id && s.Status == DocStatus.Completed)
             .Select(s => new { s.Id, s.Date, s.BillNo, s.Kind, s.NetTotal, s.Due }).ToListAsync();
         // Only adjustments made AT a return count. A plain bill paid after a return isn't one.
         var adjusts = (await db.SalePayments.AsNoTracking()
@@ -145,9 +145,9 @@ public sealed class CustomersController(AppDbContext db) : ControllerBase
         // otherwise it adds 0. Example: a 500 bill with 200 due, then a 100 return settled by
         // adjustment, then a 50 payment gives changes of +200, -100 and -50.
         var rows = sales.Select(s => new LedgerRow(
-                s.Date, s.Kind == SaleKind.Bill ? "Bill" : "Return", s.BillNo,
+                s.Date, s.Kind == SaleKind.Invoice ? "Bill" : "Return", s.BillNo,
                 s.NetTotal,
-                s.Kind == SaleKind.Bill ? s.Due
+                s.Kind == SaleKind.Invoice ? s.Due
                              : adjusts.Contains(s.Id) ? -s.NetTotal : 0m, s.Id))
             .Concat((await db.PartyPayments.AsNoTracking()
                 .Where(p => p.PartyType == PartyType.Customer && p.PartyId == id).ToListAsync())

@@ -50,7 +50,7 @@ public sealed class DashboardController(AppDbContext db) : ControllerBase
                 return new {
                     date   = d,
                     amount = Net(day),
-                    bills  = day.Count(s => s.Kind == SaleKind.Sale)
+                    bills  = day.Count(s => s.Kind == SaleKind.Invoice)
                 };
             }).ToList();
 
@@ -59,7 +59,7 @@ public sealed class DashboardController(AppDbContext db) : ControllerBase
         // Lines are grouped in memory after loading; the name shown is whichever line comes first
         // for that item.
         var topItems = (await db.Sales.AsNoTracking()
-            .Where(s => (int)s.Status == 1 && s.Kind == SaleKind.Sale && s.Date >= since)
+            .Where(s => (int)s.Status == 1 && s.Kind == SaleKind.Invoice && s.Date >= since)
             .Join(db.SaleLines.AsNoTracking(),
                   s => s.Id, l => l.SaleId,
                   (_, l) => new { l.ItemId, l.ItemName, l.Qty, l.Total })
@@ -106,8 +106,8 @@ public sealed class DashboardController(AppDbContext db) : ControllerBase
         return new {
             today = new {
                 net     = Net(todaySales),
-                bills   = todaySales.Count(s => s.Kind == SaleKind.Sale),
-                avgBill = todaySales.Count(s => s.Kind == SaleKind.Sale) == 0 ? 0 : BillingCalculator.R2(todaySales.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.NetTotal) / todaySales.Count(s => s.Kind == SaleKind.Sale))
+                bills   = todaySales.Count(s => s.Kind == SaleKind.Invoice),
+                avgBill = todaySales.Count(s => s.Kind == SaleKind.Invoice) == 0 ? 0 : BillingCalculator.R2(todaySales.Where(s => s.Kind == SaleKind.Invoice).Sum(s => s.NetTotal) / todaySales.Count(s => s.Kind == SaleKind.Invoice))
             },
             yesterday  = Net(yestSales),
             monthTotal = Net(monthSales),

@@ -76,7 +76,7 @@ public sealed class ItemsController : ControllerBase
         if (item is not null) return new { item, qty = (decimal?)null, serial = (string?)null };
 
         // weigh barcodes
-        var billing = await SettingsStore.GetAsync<BillingSettings>(_db);
+        var billing = await SettingsStore.GetAsync<BillingSettings>(_db, "billing");
         var parsed = BillingCalculator.ParseWeighBarcode(c, billing.WeighScale);
         if (parsed is { } p)
         {
@@ -114,7 +114,7 @@ public sealed class ItemsController : ControllerBase
     [HttpGet("next-code")]
     public async Task<object> NextCode()
     {
-        var billing = await SettingsStore.GetAsync<BillingSettings>(_db);
+        var billing = await SettingsStore.GetAsync<BillingSettings>(_db, "billing");
         var (code, barcode) = await BarcodeGen.PeekAsync(_db, billing);
         return new { code, barcode };
     }
@@ -123,7 +123,7 @@ public sealed class ItemsController : ControllerBase
     [Authorize(Roles = "Admin")]
     public async Task<Item> Create(ItemInput input)
     {
-        var billing = await SettingsStore.GetAsync<BillingSettings>(_db);
+        var billing = await SettingsStore.GetAsync<BillingSettings>(_db, "billing");
         var item = new Item();
         await Apply(item, input, billing);
         _db.Items.Add(item);
@@ -143,7 +143,7 @@ public sealed class ItemsController : ControllerBase
     public async Task<Item> Update(int id, ItemInput input)
     {
         var item = await _db.Items.FindAsync(id) ?? throw new AppException("Item not found.", 404);
-        var billing = await SettingsStore.GetAsync<BillingSettings>(_db);
+        var billing = await SettingsStore.GetAsync<BillingSettings>(_db, "billing");
         // Old prices are captured before Apply overwrites them, so the audit entry can show old
         // and new values.
         var oldSale = item.SalePrice; var oldCost = item.PurchasePrice; var oldMrp = item.Mrp;
@@ -193,7 +193,7 @@ public sealed class ItemsController : ControllerBase
         // sizes × 16 colours = 320 is rejected.
         if (sizes.Count * colors.Count > 300)
             throw new AppException("Too many variants at once (max 300).", 400);
-        var billing = await SettingsStore.GetAsync<BillingSettings>(_db);
+        var billing = await SettingsStore.GetAsync<BillingSettings>(_db, "billing");
         var style = string.IsNullOrWhiteSpace(input.Base.StyleCode)
             ? "STY-" + DateTime.Now.ToString("yyMMddHHmmss") : input.Base.StyleCode!.Trim();
         var created = new List<Item>();
@@ -265,7 +265,7 @@ public sealed class ItemsController : ControllerBase
         int Col(string name) => Array.IndexOf(head, name.ToLowerInvariant());
         string? Get(string[] r, string name) { var i = Col(name); return i < 0 || i >= r.Length ? null : r[i].Trim(); }
 
-        var billing = await SettingsStore.GetAsync<BillingSettings>(_db);
+        var billing = await SettingsStore.GetAsync<BillingSettings>(_db, "billing");
         var cats = await _db.Categories.ToListAsync();
         int created = 0, updated = 0, skipped = 0;
         // Each row is resolved by barcode when one is given and otherwise by code. A blank code

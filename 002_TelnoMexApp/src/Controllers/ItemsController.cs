@@ -10,7 +10,7 @@ namespace TelnoMex.App.Controllers;
 public sealed class ItemInput
 {
     public string Name { get; set; } = "";
-    public string Code { get; set; } = "";
+    public string? Code { get; set; } = "";
     public string? Barcode { get; set; }
     /// <summary>
     /// Unit starts as "Nos" but may be set to null explicitly.

@@ -14,8 +14,8 @@ public sealed partial class ReportsController : ControllerBase
     {
         var (f, t) = Range(from, to);
         var live = await _db.Sales.AsNoTracking()
-            .Where(s => s.Status == TelnoMex.Core.Domain.SaleStatus.Completed && s.Date >= f && s.Date < t)
-            .Select(s => new { s.UserName, s.Kind, s.NetTotal })
+            .Where(s => s.Status == TelnoMex.Core.Domain.DocStatus.Completed && s.Date >= f && s.Date < t)
+            .Select(s => new { s.UserName, s.Kind, s.NetTotal, card = s.Payments.Where(p => p.Mode == "Card").Sum(p => p.Amount) })
             .ToListAsync();
         // Grouping runs in memory after the query. Invoices without a user fall under "-", and
         // sellers with no sales still get a row with zero sales.
@@ -24,9 +24,9 @@ public sealed partial class ReportsController : ControllerBase
             .Select(g => new
             {
                 userName = g.Key,
-                count = g.Count(s => s.Kind == SaleKind.Sale),
-                sales = g.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.NetTotal),
-                card = g.Where(s => s.Kind == SaleKind.CardPayment).Sum(s => s.NetTotal),
+                count = g.Count(s => s.Kind == SaleKind.Invoice),
+                sales = g.Where(s => s.Kind == SaleKind.Invoice).Sum(s => s.NetTotal),
+                card = g.Where(s => s.Kind == SaleKind.Invoice).Sum(s => s.card),
             })
             .OrderByDescending(x => x.sales)
             .ToList();
@@ -41,8 +41,8 @@ public sealed partial class ReportsController : ControllerBase
         var (f, t) = Range(from ?? DateTime.Today.AddDays(-29), to ?? DateTime.Today);
         var lines = await Lines(f, t);
         var sales = await _db.Sales.AsNoTracking()
-            .Where(s => s.Status == TelnoMex.Core.Domain.SaleStatus.Completed && s.Date >= f && s.Date < t)
-            .Select(s => new { s.Date, s.Kind, s.NetTotal, s.TaxTotal })
+            .Where(s => s.Status == TelnoMex.Core.Domain.DocStatus.Completed && s.Date >= f && s.Date < t)
+            .Select(s => new { s.Date, s.Kind, s.NetTotal, s.TaxTotal, card = s.Payments.Where(p => p.Mode == "Card").Sum(p => p.Amount) })
             .ToListAsync();
         // Keys on the calendar day, so lookups match the midnight values of d. A missing key gives
         // an empty group, never null.
@@ -59,9 +59,9 @@ public sealed partial class ReportsController : ControllerBase
             days.Add(new
             {
                 day      = d,
-                count    = ss.Count(s => s.Kind == SaleKind.Sale),
-                salesAmt = ss.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.NetTotal),
-                cardAmt  = ss.Where(s => s.Kind == SaleKind.CardPayment).Sum(s => s.NetTotal),
+                count    = ss.Count(s => s.Kind == SaleKind.Invoice),
+                salesAmt = ss.Where(s => s.Kind == SaleKind.Invoice).Sum(s => s.NetTotal),
+                cardAmt  = ss.Where(s => s.Kind == SaleKind.Invoice).Sum(s => s.card),
                 netAmt   = ss.Sum(s => (decimal)Sign(s.Kind) * s.NetTotal),
                 vatAmt   = ss.Sum(s => (decimal)Sign(s.Kind) * s.TaxTotal),
                 profit   = BillingCalculator.R2(ls.Sum(l => (decimal)Sign(l.Kind) * (l.Taxable - l.Cost))),

@@ -11,19 +11,16 @@ using TelnoMex.Core.Services;
 
 namespace TelnoMex.App.Controllers;
 
-[ApiController]
-[Route("api/reports")]
-[Authorize]
 public sealed partial class ReportsController : ControllerBase
 {
-private async Task<List<GstRow>> SalesGstRowsAsync()
+private async Task<List<GstMonthRow>> SalesGstRowsAsync()
 {
 	// Loads every active sale with no date limit. GstSummary filters the rows in memory after
 	// loading.
 	return await _db.Sales.AsNoTracking()
-		.Include(s => s.Items)
-		.Where(s => s.Kind == SaleKind.Sale && s.Status == DocStatus.Active)
-		.Select(s => new GstRow(s.Date, s.Items.Sum(i => i.LineDiscount), s.Items.Sum(i => i.CgstAmount), s.Items.Sum(i => i.SgstAmount), s.Items.Sum(i => i.IgstAmount), s.GstTotal, s.NetTotal))
+		.Include(s => s.Lines)
+		.Where(s => s.Kind == SaleKind.Invoice && s.Status == DocStatus.Completed)
+		.Select(s => new GstMonthRow(s.Date, s.Lines.Sum(i => i.DiscountAmount), s.Cgst, s.Sgst, s.Igst, s.TaxTotal, s.NetTotal))
 		.ToListAsync();
 }
 
@@ -65,15 +62,13 @@ public async Task<object> ExpiryStock([FromQuery] int days = 30)
 [HttpGet("gst-summary")]
 public async Task<object> GstSummary([FromQuery] DateTime? from, [FromQuery] DateTime? to)
 {
-	var shop = await ShopSettings.LoadAsync(_db);
-	var interState = shop.IsInterState;
 	var rows = await SalesGstRowsAsync();
 	// Dates are compared as full DateTime values, so a "to" at midnight drops later sales that
 	// day. Omitting either bound leaves that side open.
 	var sales = rows.Where(s => (from == null || s.Date >= from) && (to == null || s.Date <= to))
 		.ToList();
 	// With no rows, count and every sum come out as 0.
-	static object group(IEnumerable<GstRow> g)
+	static object group(IEnumerable<GstMonthRow> g)
 	{
 		var list = g.ToList();
 		return new
@@ -100,7 +95,6 @@ public async Task<object> GstSummary([FromQuery] DateTime? from, [FromQuery] Dat
 	}).ToList();
 	return new
 	{
-		isInterState = interState,
 		total = group(sales),
 		months
 	};
@@ -109,46 +103,41 @@ public async Task<object> GstSummary([FromQuery] DateTime? from, [FromQuery] Dat
 [HttpGet("sales-register-excel")]
 public async Task<IActionResult> SalesRegisterExcel([FromQuery] DateTime? from, [FromQuery] DateTime? to)
 {
-	var shop = await ShopSettings.LoadAsync(_db);
-	var interState = shop.IsInterState;
 	// Unlike SalesGstRowsAsync, there is no Status filter, so sales of every status are listed.
 	// Rows are newest first, with Id breaking ties on equal dates.
 	var sales = await _db.Sales.AsNoTracking()
-		.Include(s => s.Items)
-		.Include(s => s.Customer)
-		.Where(s => s.Kind == SaleKind.Sale
+		.Include(s => s.Lines)
+		.Where(s => s.Kind == SaleKind.Invoice
 			&& (from == null || s.Date >= from)
 			&& (to == null || s.Date <= to))
 		.OrderByDescending(s => s.Date)
 		.ThenByDescending(s => s.Id)
 		.Select(s => new
 		{
-			s.InvoiceNo,
+			s.BillNo,
 			s.Date,
-			customer = s.Customer == null ? "Cash" : s.Customer.Name,
-			gstNo = s.Customer == null ? "" : s.Customer.GstIn,
-			s.ReferenceNo,
-			s.DueDate,
-			taxable = s.Items.Sum(i => i.LineDiscount),
-			tax = s.GstTotal,
-			tax18 = s.Items.Where(i => i.GstPercent == 18).Sum(i => i.CgstAmount + i.SgstAmount + i.IgstAmount),
-			tax12 = s.Items.Where(i => i.GstPercent == 12).Sum(i => i.CgstAmount + i.SgstAmount + i.IgstAmount),
-			tax5 = s.Items.Where(i => i.GstPercent == 5).Sum(i => i.CgstAmount + i.SgstAmount + i.IgstAmount),
+			customer = s.CustomerName == null ? "Cash" : s.CustomerName,
+			gstNo = s.CustomerName == null ? "" : s.CustomerTaxNumber,
+			taxable = s.Taxable,
+			tax = s.TaxTotal,
+			tax18 = s.Lines.Where(i => i.TaxRate == 18).Sum(i => i.TaxAmount),
+			tax12 = s.Lines.Where(i => i.TaxRate == 12).Sum(i => i.TaxAmount),
+			tax5 = s.Lines.Where(i => i.TaxRate == 5).Sum(i => i.TaxAmount),
 			total = s.NetTotal,
-			cash = s.PaymentMode == PaymentMode.Cash ? s.NetTotal : 0m,
-			credit = s.PaymentMode == PaymentMode.Credit ? s.NetTotal : 0m
+			cash = s.Payments.Where(p => p.Mode == "Cash").Sum(p => p.Amount),
+			credit = s.Due
 		})
 		.ToListAsync();
 	var csv = new System.Text.StringBuilder();
 	csv.Append("");
-	csv.Append("Invoice,Date,Customer,GSTIN,Reference No,Due Date,Taxable,Tax,Tax(18%),Tax(12%),Tax(5%),Total,Cash,Credit (A/R)\r\n");
+	csv.Append("Invoice,Date,Customer,GSTIN,Taxable,Tax,Tax(18%),Tax(12%),Tax(5%),Total,Cash,Credit (A/R)\r\n");
 	// Text fields are quoted with inner quotes doubled, so commas and quotes in names stay in one
 	// cell. Payment modes other than Cash and Credit put zero in both columns.
 	foreach (var s in sales)
-		csv.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "{0},{1:yyyy-MM-dd},\"{2}\",\"{3}\",\"{4}\",{5},{6:F2},{7:F2},{8:F2},{9:F2},{10:F2},{11:F2},{12:F2},{13:F2}\r\n", s.InvoiceNo, s.Date, s.customer.Replace("\"", "\"\""), (s.gstNo ?? "").Replace("\"", "\"\""), (s.ReferenceNo ?? "").Replace("\"", "\"\""), s.DueDate.HasValue ? s.DueDate.Value.ToString("yyyy-MM-dd") : "", s.taxable, s.tax, s.tax18, s.tax12, s.tax5, s.total, s.cash, s.credit);
+		csv.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "{0},{1:yyyy-MM-dd},\"{2}\",\"{3}\",{4:F2},{5:F2},{6:F2},{7:F2},{8:F2},{9:F2},{10:F2},{11:F2}\r\n", s.BillNo, s.Date, s.customer.Replace("\"", "\"\""), (s.gstNo ?? "").Replace("\"", "\"\""), s.taxable, s.tax, s.tax18, s.tax12, s.tax5, s.total, s.cash, s.credit);
 	var csvBytes = System.Text.Encoding.UTF8.GetBytes(csv.ToString());
 	return File(csvBytes, "text/csv; charset=utf-8", "Sales-Register.csv");
 }
 
-private sealed record GstRow(DateTime Date, decimal Discount, decimal Cgst, decimal Sgst, decimal Igst, decimal GstTotal, decimal GrandTotal);
+private sealed record GstMonthRow(DateTime Date, decimal Discount, decimal Cgst, decimal Sgst, decimal Igst, decimal GstTotal, decimal GrandTotal);
 }

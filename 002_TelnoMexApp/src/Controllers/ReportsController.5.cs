@@ -11,28 +11,21 @@ namespace TelnoMex.App.Controllers;
 /// <summary>
 /// Read-only sales / tax reports. Every report is computed straight from the stored bill snapshots
 /// (never recomputed against live tax rates). All authenticated users can read these reports.
-/// The date range is clamped server-side, so the client cannot pick an out-of-range date.
 /// </summary>
 [ApiController]
 [Route("api/reports")]
 [Authorize] // any logged-in user can read
 public sealed partial class ReportsController : ControllerBase
 {
-    readonly AppDb _db;
-    public ReportsController(AppDb db) => _db = db;
+    readonly AppDbContext _db;
+    public ReportsController(AppDbContext db) => _db = db;
 
     /// <summary>
     /// The filter values the Reports screen should pre-fill its date boxes with — the shared server
     /// Financial Year.
     /// </summary>
     [HttpGet("ranges")]
-    public object Ranges() => FinancialYearHttp.ToDto(AppInfo.FinancialYear());
-
-    /// <summary>
-    /// The single shared day-clamp helper (FinancialYearHttp.Clip).
-    /// </summary>
-    static (DateTime From, DateTime To) Range(DateTime? from, DateTime? to)
-        => FinancialYearHttp.Clip(from, to);
+    public async Task<object> Ranges() => FinancialYearHttp.ToDto(AppInfo.FinancialYear((await SettingsStore.GetAsync<ShopSettings>(_db, "shop")).FinancialYearStartMonth));
 
     /// <summary>
     /// GSTR-1 filing pack for the period (defaults to the current month up to today): b2b, b2cl,
@@ -42,7 +35,7 @@ public sealed partial class ReportsController : ControllerBase
     [HttpGet("gstr1")]
     public async Task<object> Gstr1(DateTime? from, DateTime? to)
     {
-        // Clip returns an exclusive upper bound, so the queries below use s.Date < t and the
+        // Range returns an exclusive upper bound, so the queries below use s.Date < t and the
         // response reports t.AddDays(-1) as the inclusive end date.
         var (f, t) = Range(from ?? new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), to ?? DateTime.Today);
         var shop = await SettingsStore.GetAsync<ShopSettings>(_db, "shop");
@@ -52,7 +45,7 @@ public sealed partial class ReportsController : ControllerBase
         // One row per bill line, joined with that bill's header fields. Bills without lines drop
         // out of every table except docs, which queries Sales separately.
         var rows = await _db.Sales.AsNoTracking()
-            .Where(s => (int)s.Status == (int)DocStatus.final && s.Date >= f && s.Date < t)
+            .Where(s => (int)s.Status == (int)DocStatus.Completed && s.Date >= f && s.Date < t)
             .Join(_db.SaleLines.AsNoTracking(), s => s.Id, l => l.SaleId, (s, l) => new GstRow(
                 s.Id, s.BillNo, s.Date, s.Kind, s.OriginalSaleId,
                 s.CustomerTaxNumber, s.CustomerName, s.IsInterState, s.NetTotal,
@@ -60,7 +53,7 @@ public sealed partial class ReportsController : ControllerBase
             .ToListAsync();
 
         // Credit notes count negative in the summaries.
-        static int Sign(GstRow r) => r.Kind == SaleKind.creditNote ? -1 : 1;
+        static int Sign(GstRow r) => r.Kind == SaleKind.Return ? -1 : 1;
 
         // Place of supply: the seller's own state for intra-state bills, else the recipient's GSTIN state.
         string PosOf(GstRow r) => !r.InterState ? home
@@ -82,7 +75,7 @@ public sealed partial class ReportsController : ControllerBase
             return new { taxable, igst = inter ? tax : 0m, cgst = inter ? 0m : half, sgst = inter ? 0m : tax - half };
         }
 
-        var invoices = rows.Where(r => r.Kind == SaleKind.invoice).ToList();
+        var invoices = rows.Where(r => r.Kind == SaleKind.Invoice).ToList();
 
         // ---------------- b2b — invoices to registered persons, one row per invoice per rate ----------------
         var b2b = invoices.Where(r => HasGstin(r.Gstin))
@@ -93,7 +86,7 @@ public sealed partial class ReportsController : ControllerBase
                 return new
                 {
                     gstin = first.Gstin,
-                    name = first.CustomerName,
+                    name = first.Customer,
                     invoiceNo = first.BillNo,
                     date = first.Date,
                     invoiceValue = first.BillValue,
@@ -125,7 +118,7 @@ public sealed partial class ReportsController : ControllerBase
 
         // ---------------- b2cs — everything else to unregistered persons, signed ----------------
         var small = rows.Where(r => !HasGstin(r.Gstin)
-                && (r.Kind != SaleKind.invoice || !r.InterState || r.BillValue <= 100000m))
+                && (r.Kind != SaleKind.Invoice || !r.InterState || r.BillValue <= 100000m))
             .ToList();
         // Grouping by InterState as well as place of supply keeps IGST and CGST/SGST totals apart,
         // even when an inter-state row with no GSTIN has an empty pos that matches a blank home
@@ -150,12 +143,12 @@ public sealed partial class ReportsController : ControllerBase
             .OrderBy(r => r.pos).ThenBy(r => r.rate).ToList();
 
         // ---------------- cdnr — credit notes to registered persons ----------------
-        var originals = rows.Where(r => r.Kind == SaleKind.creditNote && r.OriginalSaleId.HasValue)
+        var originals = rows.Where(r => r.Kind == SaleKind.Return && r.OriginalSaleId.HasValue)
             .Select(r => r.OriginalSaleId!.Value).Distinct().ToList();
         var origNo = await _db.Sales.AsNoTracking()
             .Where(s => originals.Contains(s.Id))
             .ToDictionaryAsync(s => s.Id, s => new { s.BillNo, s.Date });
-        var cdnr = rows.Where(r => r.Kind == SaleKind.creditNote && HasGstin(r.Gstin))
+        var cdnr = rows.Where(r => r.Kind == SaleKind.Return && HasGstin(r.Gstin))
             .GroupBy(r => new { r.SaleId, r.Rate })
             .Select(grp =>
             {
@@ -164,7 +157,7 @@ public sealed partial class ReportsController : ControllerBase
                 return new
                 {
                     gstin = first.Gstin,
-                    name = first.CustomerName,
+                    name = first.Customer,
                     noteNo = first.BillNo,
                     date = first.Date,
                     noteType = "C",
@@ -219,11 +212,11 @@ public sealed partial class ReportsController : ControllerBase
                 var list = grp.OrderBy(s => s.Id).ToList();
                 return new
                 {
-                    nature = grp.Key == SaleKind.invoice ? "Invoices for outward supply" : "Credit notes",
+                    nature = grp.Key == SaleKind.Invoice ? "Invoices for outward supply" : "Credit notes",
                     from = list.First().BillNo,
                     to = list.Last().BillNo,
                     total = list.Count,
-                    cancelled = list.Count(s => s.Status == DocStatus.cancelled),
+                    cancelled = list.Count(s => s.Status == DocStatus.Cancelled),
                 };
             })
             .ToList();

@@ -11,7 +11,7 @@ public sealed partial class ReportsController : ControllerBase
     // ---- shared query core: invoiced sale lines in [f,t), joined with the sale header --
     private async Task<List<LineRow>> Lines(DateTime f, DateTime t) =>
         await (from s in _db.Sales.AsNoTracking()
-               where s.Status == SaleStatus.Invoiced && s.Date >= f && s.Date < t
+               where s.Status == DocStatus.Completed && s.Date >= f && s.Date < t
                join l in _db.SaleLines.AsNoTracking() on s.Id equals l.SaleId
                select new LineRow(s.Id, s.Kind, s.Date, s.UserName, l.ItemId, l.ItemName, l.Hsn,
                                   l.Qty, l.Taxable, l.TaxAmount, l.Total,
@@ -49,7 +49,7 @@ public sealed partial class ReportsController : ControllerBase
                     itemId = g.Key, itemName = name, code = it?.Code ?? "",
                     categoryName = it != null && it.CategoryId is int cid && cats.TryGetValue(cid, out var cn) ? cn : "",
                     unit, qty = g.Sum(l => l.Qty),
-                    taxable = g.Sum(l => l.Taxable), taxAmount = g.Sum(l => l.TaxAmount),
+                    taxable = g.Sum(l => l.Taxable), taxAmount = g.Sum(l => l.Tax),
                     amount = g.Sum(l => l.Total),
                     currentStock = it?.Stock ?? 0m,
                     itemProfit = g.Sum(l => l.Total) - g.Sum(l => l.Cost)
@@ -67,7 +67,7 @@ public sealed partial class ReportsController : ControllerBase
         // Stock equal to the minimum counts as low. Items whose CategoryId is 0 are left out,
         // while a null CategoryId still passes this test.
         var q = _db.Items.AsNoTracking()
-            .Where(i => i.CategoryId != 0 && i.Stock <= i.MinStock);
+            .Where(i => i.CategoryId != 0 && i.Stock <= i.ReorderLevel);
         if (categoryId is int cid) q = q.Where(i => i.CategoryId == cid);
 
         var items = await q.ToListAsync();
@@ -79,8 +79,8 @@ public sealed partial class ReportsController : ControllerBase
         {
             itemId = i.Id, code = i.Code, name = i.Name,
             categoryName = i.CategoryId is int c && catMap.TryGetValue(c, out var n) ? n : "",
-            stock = i.Stock, minStock = i.MinStock,
-            shortage = i.MinStock - i.Stock,
+            stock = i.Stock, minStock = i.ReorderLevel,
+            shortage = i.ReorderLevel - i.Stock,
             unit = i.Unit,
             van = i.Stock
         }).OrderBy(x => x.shortage).ToList();

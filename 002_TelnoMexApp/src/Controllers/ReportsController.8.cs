@@ -17,7 +17,7 @@ public sealed partial class ReportsController : ControllerBase
         var (f, t) = Range(from, to);
 
         var sales = await _db.Sales.AsNoTracking()
-            .Where(s => s.Status == SaleStatus.Confirmed && s.Date >= f && s.Date < t)
+            .Where(s => s.Status == DocStatus.Completed && s.Date >= f && s.Date < t)
             .Select(s => new { s.Id, s.Kind, s.NetTotal, s.TaxTotal, s.LineDiscount, s.BillDiscount, s.Due, s.RoundOff })
             .ToListAsync();
         var ids = sales.Select(s => s.Id).ToList();
@@ -38,12 +38,12 @@ public sealed partial class ReportsController : ControllerBase
             .Where(e => e.Date >= f && e.Date < t)
             .ToListAsync();
         var purchases = await _db.Purchases.AsNoTracking()
-            .Where(p => p.Status == PurchaseStatus.Posted && p.Date >= f && p.Date < t)
+            .Where(p => p.Status == DocStatus.Completed && p.Date >= f && p.Date < t)
             .Select(p => new { p.NetTotal, p.Paid })
             .ToListAsync();
 
         // Discounts and dues below use only bills, while totals and tax net returns off.
-        var bills = sales.Where(s => s.Kind == SaleKind.Sale).ToList();
+        var bills = sales.Where(s => s.Kind == SaleKind.Invoice).ToList();
         var returns = sales.Where(s => s.Kind == SaleKind.Return).ToList();
         // "Adjust" payments are left out of the mode breakdown since they move no real money; each
         // amount is signed by its bill's kind so refunds reduce a mode's total.

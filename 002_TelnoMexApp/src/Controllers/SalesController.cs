@@ -92,7 +92,7 @@ public sealed class SalesController : ControllerBase
     {
         // Only plain sales count, so returns are never picked. This gives null when no sale
         // exists.
-        var id = await _db.Sales.Where(s => s.Kind == SaleKind.Sale).OrderByDescending(s => s.Id)
+        var id = await _db.Sales.Where(s => s.Kind == SaleKind.Invoice).OrderByDescending(s => s.Id)
             .Select(s => (int?)s.Id).FirstOrDefaultAsync();
         return id == null ? null : await Get(id.Value);
     }

@@ -12,7 +12,7 @@ namespace TelnoMex.App.Controllers;
 /// <summary>Manual stock corrections (damage, count difference, found) + movement history.</summary>
 [ApiController]
 [Route("api/stock")]
-[Authorize(Roles = UserRoles.Admin)]
+[Authorize(Roles = nameof(UserRole.Admin))]
 public sealed class StockController(AppDbContext db) : ControllerBase
 {
     public sealed record AdjustLine(int ItemId, decimal Qty, bool SetTo);
@@ -42,7 +42,7 @@ public sealed class StockController(AppDbContext db) : ControllerBase
             // A SetTo equal to the current count, or a zero Qty, records no movement and is left
             // out of the audit.
             if (delta == 0) continue;
-            Stock.Move(db, item, delta, StockMoveKind.Adjust, null, null, user, reason);
+            Stock.Move(db, item, delta, StockMoveKind.Adjustment, null, null, user, reason);
             done.Add($"{item.Name} {delta:+0.###;-0.###}");
             changed++;
         }
