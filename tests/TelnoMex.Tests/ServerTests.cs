@@ -22,7 +22,7 @@ public sealed class ServerTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
-    public async Task SignedInAdminActsUnderItsOwnNameAndCounter()
+    public async Task A_signed_in_admin_acts_under_its_own_name_and_counter()
     {
         var admin = await AdminAsync();
         var login = await (await host.Http.PostAsJsonAsync("api/auth/login", new { username = " Admin ", password = "admin1" }))
@@ -40,7 +40,7 @@ public sealed class ServerTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
-    public async Task AppInfoReportsTheTrialOnceSetUp()
+    public async Task App_info_reports_the_trial_once_set_up()
     {
         await AdminAsync();
         var license = (await host.Http.GetFromJsonAsync<JsonElement>("api/app/info")).GetProperty("license");
@@ -50,7 +50,7 @@ public sealed class ServerTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
-    public async Task WrongPasswordInactiveUserMissingTokenAndUserRoleAreRefused()
+    public async Task A_wrong_password_an_inactive_user_a_missing_token_and_a_user_role_are_refused()
     {
         var admin = await AdminAsync();
         foreach (var (name, active) in new[] { ("clerk", true), ("gone", false) })
@@ -73,7 +73,7 @@ public sealed class ServerTests(AppHost host) : IClassFixture<AppHost>
 public sealed class TrialTests(AppHost host) : IClassFixture<AppHost>
 {
     [Fact]
-    public async Task AfterTheTrialWritesAreRefusedWhileReadsSignInAndActivationGoOn()
+    public async Task After_the_trial_writes_are_refused_while_reads_sign_in_and_activation_go_on()
     {
         var admin = await host.SetupAsync();
         await host.Http.GetAsync("api/app/info");   // writes the trial row
