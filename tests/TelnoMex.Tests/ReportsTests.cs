@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Http.Json;
 using System.Text.Json;
 using Xunit;
 
@@ -50,64 +48,51 @@ public sealed class ReportsTests : IClassFixture<AppHost>
             provider = "Sqlite", taxMode = "GST", adminUsername = "admin", adminPassword = "admin1", loadSampleItems = false,
             shop = new { name = "Test Shop", state = "Karnataka", stateCode = "29", taxNumber = "29AAAAA0000A1Z5" },
         });
-        var grocery = await Post(api, "api/categories", new { name = "Grocery" });
-        var rice = await Post(api, "api/items", new
+        var grocery = await api.Post("api/categories", new { name = "Grocery" });
+        var rice = await api.Post("api/items", new
         {
             name = "Rice", code = "RICE", hsn = "1006", unit = "Kg", taxRate = 5, purchasePrice = 40, salePrice = 50, mrp = 55,
-            reorderLevel = 40, openingStock = 30, categoryId = Id(grocery), expiryDate = DateTime.Today.AddDays(10),
+            reorderLevel = 40, openingStock = 30, categoryId = grocery.Id(), expiryDate = DateTime.Today.AddDays(10),
         });
-        var soap = await Post(api, "api/items", new
+        var soap = await api.Post("api/items", new
         {
             name = "Soap", code = "SOAP", hsn = "3401", taxRate = 18, purchasePrice = 20, salePrice = 30, mrp = 35,
             reorderLevel = 5, openingStock = 50, expiryDate = DateTime.Today.AddDays(60),
         });
-        var acme = await Post(api, "api/customers", new { name = "Acme Traders", phone = "9000000001", taxNumber = Gstin });
-        var ravi = await Post(api, "api/customers", new { name = "Ravi", phone = "9000000002" });
-        int r = Id(rice), s = Id(soap);
+        var acme = await api.Post("api/customers", new { name = "Acme Traders", phone = "9000000001", taxNumber = Gstin });
+        var ravi = await api.Post("api/customers", new { name = "Ravi", phone = "9000000002" });
+        int r = rice.Id(), s = soap.Id();
 
-        var cash = await Post(api, "api/sales", new
+        var cash = await api.Post("api/sales", new
         {
             lines = new[] { new { itemId = r, qty = 2, rate = 50 }, new { itemId = s, qty = 3, rate = 30 } },
             payments = new[] { new { mode = "Cash", amount = 200 } },
         });
-        var credit = await Post(api, "api/sales", new
+        var credit = await api.Post("api/sales", new
         {
-            customerId = Id(acme), isInterState = true, lines = new[] { new { itemId = s, qty = 4, rate = 30 } },
+            customerId = acme.Id(), isInterState = true, lines = new[] { new { itemId = s, qty = 4, rate = 30 } },
             payments = new[] { new { mode = "Card", amount = 20 }, new { mode = "Credit", amount = 100 } },
         });
-        var raviBill = await Post(api, "api/sales", new
+        var raviBill = await api.Post("api/sales", new
         {
-            customerId = Id(ravi), lines = new[] { new { itemId = r, qty = 1, rate = 50 } },
+            customerId = ravi.Id(), lines = new[] { new { itemId = r, qty = 1, rate = 50 } },
             payments = new[] { new { mode = "Credit", amount = 50 } },
         });
-        var cancelled = await Post(api, "api/sales", new { lines = new[] { new { itemId = s, qty = 1, rate = 30 } } });
-        await Post(api, $"api/sales/{Id(cancelled)}/cancel", new { reason = "test" });
+        var cancelled = await api.Post("api/sales", new { lines = new[] { new { itemId = s, qty = 1, rate = 30 } } });
+        await api.Post($"api/sales/{cancelled.Id()}/cancel", new { reason = "test" }, 204);
         var line = credit.GetProperty("lines")[0].GetProperty("id").GetInt32();
-        var ret = await Post(api, $"api/sales/{Id(credit)}/return", new { lines = new[] { new { saleLineId = line, qty = 1 } }, refundMode = "Cash" });
-        var purchase = await Post(api, "api/purchases", new
+        var ret = await api.Post($"api/sales/{credit.Id()}/return", new { lines = new[] { new { saleLineId = line, qty = 1 } }, refundMode = "Cash" });
+        var purchase = await api.Post("api/purchases", new
         {
             supplierName = "Wholesaler", paid = 100, lines = new[] { new { itemId = r, qty = 10, rate = 40, taxRate = 5 } },
         });
-        await Post(api, "api/expenses", new { category = "Tea", amount = 25, mode = "Cash" });
-        await Post(api, $"api/customers/{Id(ravi)}/receive", new { amount = 20, mode = "Cash" });
-        return new Shop(api, Id(grocery), r, s, cash, credit, raviBill, cancelled, ret, purchase);
+        await api.Post("api/expenses", new { category = "Tea", amount = 25, mode = "Cash" });
+        await api.Post($"api/customers/{ravi.Id()}/receive", new { amount = 20, mode = "Cash" });
+        return new Shop(api, grocery.Id(), r, s, cash, credit, raviBill, cancelled, ret, purchase);
     }
 
-    private static async Task<JsonElement> Post(HttpClient api, string url, object body)
-    {
-        var res = await api.PostAsJsonAsync(url, body);
-        Assert.True(res.IsSuccessStatusCode, $"{url}: {await res.Content.ReadAsStringAsync()}");
-        return res.StatusCode == HttpStatusCode.NoContent ? default : await res.Content.ReadFromJsonAsync<JsonElement>();
-    }
+    private async Task<JsonElement> Get(string url) => await (await _shop).Api.Get("api/reports/" + url);
 
-    private async Task<JsonElement> Get(string url)
-    {
-        var res = await (await _shop).Api.GetAsync("api/reports/" + url);
-        Assert.True(res.IsSuccessStatusCode, $"{url}: {await res.Content.ReadAsStringAsync()}");
-        return await res.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
-    private static int Id(JsonElement e) => e.GetProperty("id").GetInt32();
     private static decimal D(JsonElement e, string name) => e.GetProperty(name).GetDecimal();
     private static string S(JsonElement e, string name) => e.GetProperty(name).GetString() ?? "";
     private static decimal R2(decimal v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
@@ -330,8 +315,8 @@ public sealed class ReportsTests : IClassFixture<AppHost>
         Assert.Equal((shop.Rice, 10, 37m), (rice.GetProperty("itemId").GetInt32(), rice.GetProperty("daysLeft").GetInt32(), D(rice, "qty")));
         Assert.Equal(2, (await Get("expiry?days=90")).GetProperty("count").GetInt32());
 
-        Assert.Equal([shop.Rice], (await Get("expiry-stock")).EnumerateArray().Select(Id));
-        Assert.Equal([shop.Rice, shop.Soap], (await Get("expiry-stock?days=90")).EnumerateArray().Select(Id));
+        Assert.Equal([shop.Rice], (await Get("expiry-stock")).EnumerateArray().Select(e => e.Id()));
+        Assert.Equal([shop.Rice, shop.Soap], (await Get("expiry-stock?days=90")).EnumerateArray().Select(e => e.Id()));
     }
 
     [Fact]
@@ -343,11 +328,10 @@ public sealed class ReportsTests : IClassFixture<AppHost>
         var fy = await Get("ranges");
         Assert.Equal((start.ToString("yyyy-MM-dd"), start.AddYears(1).AddDays(-1).ToString("yyyy-MM-dd")), (S(fy, "from"), S(fy, "to")));
 
-        var put = await shop.Api.PutAsJsonAsync("api/settings/shop", new
+        await shop.Api.Put("api/settings/shop", new
         {
             name = "Test Shop", state = "Karnataka", stateCode = "29", taxNumber = "29AAAAA0000A1Z5", financialYearStartMonth = 1,
         });
-        Assert.True(put.IsSuccessStatusCode, await put.Content.ReadAsStringAsync());
         fy = await Get("ranges");
         Assert.Equal(($"{today.Year}-01-01", $"{today.Year}-12-31"), (S(fy, "from"), S(fy, "to")));
     }
