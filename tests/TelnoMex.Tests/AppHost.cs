@@ -65,6 +65,8 @@ public sealed class AppHost : IAsyncLifetime
             shop = new { name = "Test Shop", state = "Karnataka" },
         });
         Assert.True(res.IsSuccessStatusCode, await res.Content.ReadAsStringAsync());
+        var done = await res.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal((true, false), (done.GetProperty("success").GetBoolean(), done.GetProperty("joined").GetBoolean()));
         return await LoginAsync("admin", "admin1");
     }
 

@@ -1,11 +1,12 @@
 using System.Security.Cryptography;
+using TelnoMex.Core.Data;
 using TelnoMex.Core.Licensing;
 using TelnoMex.Core.Services;
 using Xunit;
 
 namespace TelnoMex.Tests;
 
-/// <summary>The pure rules under billing, numbering, barcodes and licence keys.</summary>
+/// <summary>The pure rules under billing, numbering, barcodes, licence keys and connection strings.</summary>
 public class CoreRulesTests
 {
     static CalcLine Line(decimal qty, decimal rate, decimal tax = 0, decimal discPct = 0, decimal disc = 0) =>
@@ -98,5 +99,12 @@ public class CoreRulesTests
         // The same key verifies against the forger's own public key, so only the signature failed.
         var own = Convert.ToBase64String(forger.ExportSubjectPublicKeyInfo());
         Assert.Equal("Me", LicenseFormat.Verify(forged, own)!.LicensedTo);
+    }
+
+    [Fact]
+    public void A_sql_login_without_a_stored_password_gives_an_empty_password()
+    {
+        var cfg = new AppConfig { Provider = "SqlServer", SqlServer = new() { WindowsAuth = false, User = "sa" } };
+        Assert.Equal("", new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(cfg.ConnectionString()).Password);
     }
 }

@@ -161,6 +161,8 @@ public sealed class ReportsTests : IClassFixture<AppHost>
         Assert.Equal(3m, D(rice, "qty"));
         Assert.Equal(shop.Signed(l => D(l, "total"), shop.Rice), D(rice, "amount"));
         Assert.Equal("Grocery", S(rice, "categoryName"));
+        var soapWise = Row(wise, "itemName", "Soap");
+        Assert.Equal((3 + 4 - 1, D(soap, "sales"), D(soap, "profit")), (D(soapWise, "qty"), D(soapWise, "amount"), D(soapWise, "itemProfit")));
         Assert.Equal(30 - 3 + 10, D(rice, "currentStock"));
         Assert.Equal([shop.Rice], (await Get($"item-wise?categoryId={shop.Grocery}")).EnumerateArray().Select(x => x.GetProperty("itemId").GetInt32()));
     }
@@ -192,7 +194,8 @@ public sealed class ReportsTests : IClassFixture<AppHost>
         Assert.Equal((R2(riceTax / 2), 0m), (D(at5, "cgst"), D(at5, "igst")));
         Assert.Equal(3m, D(Row(tax.GetProperty("byHsn"), "hsn", "1006"), "qty"));
 
-        var total = (await Get("gst-summary")).GetProperty("total");
+        var today = DateTime.Today.ToString("yyyy-MM-dd");
+        var total = (await Get($"gst-summary?from={today}&to={today}")).GetProperty("total");
         Assert.Equal(3, total.GetProperty("count").GetInt32());
         Assert.Equal(shop.Sum("cgst"), D(total, "cgst"));
         Assert.Equal(shop.Sum("igst"), D(total, "igst"));
@@ -238,7 +241,8 @@ public sealed class ReportsTests : IClassFixture<AppHost>
     public async Task Sales_register_lists_every_invoice_with_its_tax_and_tender()
     {
         var shop = await _shop;
-        var text = await (await shop.Api.GetAsync("api/reports/sales-register-excel")).Content.ReadAsStringAsync();
+        var today = DateTime.Today.ToString("yyyy-MM-dd");
+        var text = await (await shop.Api.GetAsync($"api/reports/sales-register-excel?from={today}&to={today}")).Content.ReadAsStringAsync();
         var rows = text.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split(',')).ToList();
         Assert.Equal("Invoice,Date,Customer,GSTIN,Taxable,Tax,Tax(18%),Tax(12%),Tax(5%),Total,Cash,Credit (A/R)", string.Join(",", rows[0]));
         // No status filter: the cancelled bill is listed too; the return is not an invoice.

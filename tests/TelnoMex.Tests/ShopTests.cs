@@ -28,7 +28,7 @@ public sealed class ShopTests(AppHost host) : IClassFixture<AppHost>
         Assert.Equal(cust.Id(), (await c.Get("api/customers?withDue=true")).GetProperty("items")[0].Id());
 
         await c.Send(HttpMethod.Delete, $"api/customers/{cust.Id()}", expect: 400);
-        await c.Post($"api/customers/{cust.Id()}/receive", new { amount = 600, mode = "Cash" });
+        Assert.Equal("Cash", (await c.Post($"api/customers/{cust.Id()}/receive", new { amount = 600 })).Str("mode"));
         await c.Send(HttpMethod.Delete, $"api/customers/{cust.Id()}", expect: 204);
         Assert.Equal(0, (await c.Get("api/customers?q=9811111111")).GetProperty("total").GetInt32());
     }
@@ -144,7 +144,7 @@ public sealed class ShopTests(AppHost host) : IClassFixture<AppHost>
     public async Task Switching_to_the_database_in_use_is_refused()
     {
         var c = await host.AdminAsync();
-        var res = await c.Post("api/settings/database", new { provider = "Sqlite", sqlServer = new { }, mode = "copy" }, 400);
+        var res = await c.Post("api/settings/database", new { provider = "Sqlite", mode = "copy" }, 400);
         Assert.Contains("already in use", res.Str("error"));
     }
 

@@ -132,9 +132,9 @@ public sealed class AppConfig
         else
         {
             b.UserID = SqlServer.User;
-            // May be null when the password cannot be decrypted here, so the login fails until it
-            // is entered again.
-            b.Password = SqlServer.GetPassword();
+            // Empty when no password is stored or it cannot be decrypted here, so the login fails
+            // until it is entered again.
+            b.Password = SqlServer.GetPassword() ?? "";
         }
         return b.ToString();
     }

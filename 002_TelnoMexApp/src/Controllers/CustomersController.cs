@@ -113,7 +113,7 @@ public sealed class CustomersController(AppDbContext db) : ControllerBase
         var p = new PartyPayment
         {
             PartyType = PartyType.Customer, PartyId = id, Amount = input.Amount,
-            Mode = input.Mode, Reference = input.Reference, Notes = input.Notes,
+            Mode = input.Mode ?? "Cash", Reference = input.Reference, Notes = input.Notes,
             Date = input.Date ?? DateTime.Now, UserName = User.ToActor().UserName, Counter = User.ToActor().Counter,
         };
         // The payment row and the balance change are saved in one SaveChangesAsync, so neither is

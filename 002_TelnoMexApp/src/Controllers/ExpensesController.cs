@@ -49,7 +49,7 @@ public sealed class ExpensesController : ControllerBase
             Date = input.Date ?? DateTime.Now,
             Category = string.IsNullOrWhiteSpace(input.Category) ? "General" : input.Category!.Trim(),
             Amount = input.Amount,
-            Mode = input.Mode,
+            Mode = input.Mode ?? "Cash",
             Notes = input.Notes,
             UserName = User.ToActor().UserName,
             Counter = User.ToActor().Counter

@@ -63,9 +63,9 @@ public async Task<object> ExpiryStock([FromQuery] int days = 30)
 public async Task<object> GstSummary([FromQuery] DateTime? from, [FromQuery] DateTime? to)
 {
 	var rows = await SalesGstRowsAsync();
-	// Dates are compared as full DateTime values, so a "to" at midnight drops later sales that
-	// day. Omitting either bound leaves that side open.
-	var sales = rows.Where(s => (from == null || s.Date >= from) && (to == null || s.Date <= to))
+	// The whole "to" day counts, as in Range(). Omitting either bound leaves that side open.
+	to = to?.Date.AddDays(1);
+	var sales = rows.Where(s => (from == null || s.Date >= from) && (to == null || s.Date < to))
 		.ToList();
 	// With no rows, count and every sum come out as 0.
 	static object group(IEnumerable<GstMonthRow> g)
@@ -104,12 +104,13 @@ public async Task<object> GstSummary([FromQuery] DateTime? from, [FromQuery] Dat
 public async Task<IActionResult> SalesRegisterExcel([FromQuery] DateTime? from, [FromQuery] DateTime? to)
 {
 	// Unlike SalesGstRowsAsync, there is no Status filter, so sales of every status are listed.
-	// Rows are newest first, with Id breaking ties on equal dates.
+	// Rows are newest first, with Id breaking ties on equal dates. The whole "to" day counts.
+	to = to?.Date.AddDays(1);
 	var sales = await _db.Sales.AsNoTracking()
 		.Include(s => s.Lines)
 		.Where(s => s.Kind == SaleKind.Invoice
 			&& (from == null || s.Date >= from)
-			&& (to == null || s.Date <= to))
+			&& (to == null || s.Date < to))
 		.OrderByDescending(s => s.Date)
 		.ThenByDescending(s => s.Id)
 		.Select(s => new

@@ -48,11 +48,11 @@ public sealed partial class ReportsController : ControllerBase
                 {
                     itemId = g.Key, itemName = name, code = it?.Code ?? "",
                     categoryName = it != null && it.CategoryId is int cid && cats.TryGetValue(cid, out var cn) ? cn : "",
-                    unit, qty = g.Sum(l => l.Qty),
-                    taxable = g.Sum(l => l.Taxable), taxAmount = g.Sum(l => l.Tax),
-                    amount = g.Sum(l => l.Total),
+                    unit, qty = g.Sum(l => Sign(l.Kind) * l.Qty),
+                    taxable = g.Sum(l => Sign(l.Kind) * l.Taxable), taxAmount = g.Sum(l => Sign(l.Kind) * l.Tax),
+                    amount = g.Sum(l => Sign(l.Kind) * l.Total),
                     currentStock = it?.Stock ?? 0m,
-                    itemProfit = g.Sum(l => l.Total) - g.Sum(l => l.Cost)
+                    itemProfit = g.Sum(l => Sign(l.Kind) * (l.Total - l.Cost))
                 };
             })
             .OrderByDescending(x => x.amount)

@@ -102,7 +102,7 @@ public sealed class SettingsController : ControllerBase
     }
 
     public sealed record DatabaseChange(
-        string Provider, SqlServerOptions SqlServer, string? SqlPassword, string Mode);
+        string Provider, SqlServerOptions? SqlServer, string? SqlPassword, string Mode);
 
     /// <summary>
     /// Switches the database. "copy" moves the current shop into the new database first; "use"

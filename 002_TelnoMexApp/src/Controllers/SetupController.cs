@@ -51,6 +51,6 @@ public sealed class SetupController : ControllerBase
         if (_config.Current.SetupCompleted)
             throw new AppException("Setup is already complete.", 409);
         var result = await SetupService.CompleteAsync(_config, req);
-        return new { success = result };
+        return new { success = true, joined = result };
     }
 }

@@ -101,7 +101,7 @@ public sealed class SuppliersController : ControllerBase
             PartyType = PartyType.Supplier,
             PartyId = id,
             Amount = input.Amount,
-            Mode = input.Mode,
+            Mode = input.Mode ?? "Cash",
             Reference = input.Reference,
             Notes = input.Notes,
             Date = input.Date ?? DateTime.Now,
