@@ -161,9 +161,9 @@ public sealed class ReportsTests : IClassFixture<AppHost>
         Assert.Equal(3m, D(rice, "qty"));
         Assert.Equal(shop.Signed(l => D(l, "total"), shop.Rice), D(rice, "amount"));
         Assert.Equal("Grocery", S(rice, "categoryName"));
+        Assert.Equal(30 - 3 + 10, D(rice, "currentStock"));
         var soapWise = Row(wise, "itemName", "Soap");
         Assert.Equal((3 + 4 - 1, D(soap, "sales"), D(soap, "profit")), (D(soapWise, "qty"), D(soapWise, "amount"), D(soapWise, "itemProfit")));
-        Assert.Equal(30 - 3 + 10, D(rice, "currentStock"));
         Assert.Equal([shop.Rice], (await Get($"item-wise?categoryId={shop.Grocery}")).EnumerateArray().Select(x => x.GetProperty("itemId").GetInt32()));
     }
 
