@@ -91,6 +91,9 @@ public sealed class ItemsTests(AppHost host) : IClassFixture<AppHost>
         Assert.All(items, i => Assert.Equal(3m, i.Dec("stock")));
         var byStyle = await c.Get("api/items?style=" + items[0].Str("styleCode"));
         Assert.Equal(4, byStyle.GetProperty("total").GetInt32());
+        // Serial-tracked variants take no opening stock, as a single serial item does not.
+        var watch = await c.Post("api/items/variants", new { @base = new { name = "Smart Watch", salePrice = 2000, trackSerial = true }, sizes = new[] { "40mm" }, openingStockEach = 2 });
+        Assert.Equal(0m, watch[0].Dec("stock"));
         await c.Post("api/items/variants", new { @base = new { name = "Too many" }, sizes = Enumerable.Range(1, 20).Select(n => $"S{n}"), colors = Enumerable.Range(1, 16).Select(n => $"C{n}") }, 400);
     }
 
@@ -99,18 +102,23 @@ public sealed class ItemsTests(AppHost host) : IClassFixture<AppHost>
     {
         var c = await host.AdminAsync();
         var tea = await c.Item("Tea, \"Gold\" 1kg", 250.5m);
+        var jam = await c.Post("api/items", new { name = "Jam", salePrice = 90, expiryDate = "2027-06-30" });
         var csv = (await c.GetStringAsync("api/items/export")).TrimStart('\uFEFF');
         Assert.Contains("\"Tea, \"\"Gold\"\" 1kg\"", csv);
         Assert.Contains("250.5", csv);
 
-        // The same file comes back with Tea's price changed and one new row.
-        var edited = csv.Replace(",250.5,", ",260.75,") + ",,\"Coffee\nBeans\",,,Nos,,5,100,150,0,0,0,0,,,,,,0,False,False\r\n";
+        // The same file comes back with Tea's price changed, one new row and a new item twice under one barcode.
+        var edited = csv.Replace(",250.5,", ",260.75,") + ",,\"Coffee\nBeans\",,,Nos,,5,100,150,0,0,0,0,,,,,,0,False,False\r\n"
+            + ",8901234567890,Honey,,,Nos,,0,0,200,0,0,0,0,,,,,,0,False,False\r\n,8901234567890,Honey 500g,,,Nos,,0,0,210,0,0,0,0,,,,,,0,False,False\r\n";
         using var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes(edited)), "file", "items.csv" } };
         var res = await c.PostAsync("api/items/import", form);
         var result = await res.Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(res.IsSuccessStatusCode, result.ToString());
-        Assert.Equal((1, 0), (result.GetProperty("created").GetInt32(), result.GetProperty("skipped").GetInt32()));
+        Assert.Equal((2, 0), (result.GetProperty("created").GetInt32(), result.GetProperty("skipped").GetInt32()));
         Assert.Equal(260.75m, (await c.Get($"api/items/{tea.Id()}")).Dec("salePrice"));
+        Assert.Equal("2027-06-30T00:00:00", (await c.Get($"api/items/{jam.Id()}")).Str("expiryDate"));
+        var honey = (await c.Get("api/items?q=Honey")).GetProperty("items");
+        Assert.Equal(("Honey 500g", 210m), (honey.EnumerateArray().Single().Str("name"), honey[0].Dec("salePrice")));
         var coffee = (await c.Get("api/items?q=Coffee")).GetProperty("items")[0];
         Assert.Equal(("Coffee\nBeans", 150m, 5m), (coffee.Str("name"), coffee.Dec("salePrice"), coffee.Dec("taxRate")));
     }

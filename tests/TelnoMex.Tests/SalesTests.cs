@@ -52,6 +52,14 @@ public sealed class SalesTests(AppHost host) : IClassFixture<AppHost>
         Assert.Equal(10m, (await c.Get($"api/items/{rice.Id()}")).Dec("stock"));
         var cancelled = (await c.Get($"api/sales?customerId={cust.Id()}")).GetProperty("items").EnumerateArray();
         Assert.All(cancelled, s => Assert.Equal(2, s.GetProperty("status").GetInt32()));
+        // Two lines of one item are returned one after the other; a line listed twice cannot take back more than it sold.
+        var two = await c.Post("api/sales", new { lines = new[] { Line(rice, 1), Line(rice, 2, discountPct: 10) } });
+        var (first, second) = (two.GetProperty("lines")[0].Id(), two.GetProperty("lines")[1].Id());
+        await c.Post($"api/sales/{two.Id()}/return", new { refundMode = "Cash", lines = new[] { new { saleLineId = first, qty = 1 }, new { saleLineId = first, qty = 1 } } }, 400);
+        await c.Post($"api/sales/{two.Id()}/return", new { refundMode = "Cash", lines = new[] { new { saleLineId = first, qty = 1 } } });
+        var ret2 = await c.Post($"api/sales/{two.Id()}/return", new { refundMode = "Cash", lines = new[] { new { saleLineId = second, qty = 2 } } });
+        Assert.Equal(720m, ret2.Dec("netTotal"));
+        Assert.Equal(10m, (await c.Get($"api/items/{rice.Id()}")).Dec("stock"));
         // A bill with due needs a customer to owe it.
         await c.Post("api/sales", new { lines = new[] { Line(rice, 1) }, payments = new[] { new { mode = "Credit", amount = 400 } } }, 400);
     }

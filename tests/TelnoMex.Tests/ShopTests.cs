@@ -120,6 +120,9 @@ public sealed class ShopTests(AppHost host) : IClassFixture<AppHost>
         await c.Put($"api/users/{bob.Id()}", new { username = "bob", role = 1, isActive = true, password = "" }, 204);
         await c.Put($"api/users/{admin.Id()}", new { username = "admin", role = 1, isActive = false }, 400);
         await c.Put($"api/users/{bob.Id()}", new { username = "bob", role = 3, isActive = false }, 204);
+        // A disabled admin is edited and kept disabled while only one admin is active.
+        var old = await c.Post("api/users", new { username = "old", role = 1, isActive = false, password = "old123" });
+        await c.Put($"api/users/{old.Id()}", new { username = "old", fullName = "Old Admin", role = 1, isActive = false }, 204);
     }
 
     [Fact]

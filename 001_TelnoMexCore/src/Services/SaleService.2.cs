@@ -335,11 +335,14 @@ public static class SaleService
         {
             var ol = original.Lines.FirstOrDefault(l => l.Id == w.SaleLineId)
                 ?? throw new AppException("A returned line does not belong to this bill.");
-            // Earlier returns are matched by item and serial, not by line id, so two lines of the
-            // same item without serials share one returned total.
-            var alreadyReturned = earlier.Where(e => e.ItemId == ol.ItemId && e.SerialNo == ol.SerialNo).Sum(e => e.Qty);
-            if (w.Qty > ol.Qty - alreadyReturned)
-                throw new AppException($"Only {ol.Qty - alreadyReturned:0.###} of {ol.ItemName} can still be returned.");
+            // Earlier returns, and the lines already taken into this one, carry no line id: they are
+            // matched by item, serial, rate and discount, so lines alike in those share what is left
+            // of their quantities.
+            bool Alike(SaleLine e) => e.ItemId == ol.ItemId && e.SerialNo == ol.SerialNo && e.Rate == ol.Rate && e.DiscountPct == ol.DiscountPct;
+            var alreadyReturned = earlier.Concat(ret.Lines).Where(Alike).Sum(e => e.Qty);
+            var left = Math.Min(ol.Qty, original.Lines.Where(Alike).Sum(l => l.Qty) - alreadyReturned);
+            if (w.Qty > left)
+                throw new AppException($"Only {left:0.###} of {ol.ItemName} can still be returned.");
 
             // Values of the original line in proportion to the quantity returned.
             var factor = w.Qty / ol.Qty;

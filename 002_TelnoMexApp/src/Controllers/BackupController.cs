@@ -108,10 +108,10 @@ public sealed class BackupController : ControllerBase
         // A random name keeps concurrent uploads from colliding and keeps the file outside the
         // backup folder, so pruning and listing never see it.
         var temp = Path.Combine(Path.GetTempPath(), $"qb-upload-{Guid.NewGuid():N}.qbk");
-        await using (var fs = System.IO.File.Create(temp))
-            await file.CopyToAsync(fs);
         try
         {
+            await using (var fs = System.IO.File.Create(temp))
+                await file.CopyToAsync(fs);
             return await Restore(new RestoreRequest(temp));
         }
         finally

@@ -36,9 +36,9 @@ public sealed class DashboardController(AppDbContext db) : ControllerBase
         var yestSales    = sales.Where(s => s.Date.Date == today.AddDays(-1)).ToList();
         var monthSales   = sales.Where(s => s.Date >= monthStart).ToList();
         // Same span of last month as the month so far, up to day-of-month today; if last month is
-        // shorter, AddDays runs past its end into this month.
+        // shorter, the span stops at its end.
         var lastSameP    = sales.Where(s =>
-            s.Date >= monthStart.AddMonths(-1) &&
+            s.Date >= monthStart.AddMonths(-1) && s.Date < monthStart &&
             s.Date <  monthStart.AddMonths(-1).AddDays(today.Day)).ToList();
 
         // last 14 days trend

@@ -171,10 +171,12 @@ public sealed class ItemsController : ControllerBase
             return new { deleted = false, deactivated = true };
         }
         // Stock movements are deleted directly in the database before the item removal is saved.
-        // This runs outside the change tracker and outside any transaction.
+        // This runs outside the change tracker, in one transaction with the removal.
+        await using var tx = await _db.Database.BeginTransactionAsync();
         await _db.StockMovements.Where(m => m.ItemId == id).ExecuteDeleteAsync();
         _db.Items.Remove(item);
         await _db.SaveChangesAsync();
+        await tx.CommitAsync();
         return new { deleted = true, deactivated = false };
     }
 
@@ -211,7 +213,7 @@ public sealed class ItemsController : ControllerBase
                 await Apply(item, one, billing);
                 _db.Items.Add(item);
                 await _db.SaveChangesAsync();
-                if (input.OpeningStockEach != 0)
+                if (input.OpeningStockEach != 0 && !item.TrackSerial) // serial items get no opening stock here
                     Stock.Move(_db, item, input.OpeningStockEach, StockMoveKind.Adjustment, null, null, User.ToActor().UserName, "Opening stock");
                 created.Add(item);
             }
@@ -269,8 +271,9 @@ public sealed class ItemsController : ControllerBase
         var cats = await _db.Categories.ToListAsync();
         int created = 0, updated = 0, skipped = 0;
         // Each row is resolved by barcode when one is given and otherwise by code. A blank code
-        // with a blank barcode looks up Code == null. Nothing is saved until the loop ends, so a
-        // row that was added but not yet saved cannot be found by a later row with the same keys.
+        // with a blank barcode looks up Code == null. Nothing is saved until the loop ends, so the rows already
+        // read are looked up first, as they now stand, and a later row with the same keys updates
+        // them.
         for (var n = 1; n < all.Count; n++)
         {
             var r = all[n];
@@ -278,8 +281,8 @@ public sealed class ItemsController : ControllerBase
             if (string.IsNullOrWhiteSpace(name)) { skipped++; continue; }
             var barcode = Get(r, "Barcode"); var code = Get(r, "Code");
             var item = (!string.IsNullOrWhiteSpace(barcode)
-                ? await _db.Items.FirstOrDefaultAsync(i => i.Barcode == barcode)
-                : await _db.Items.FirstOrDefaultAsync(i => i.Code == code));
+                ? _db.Items.Local.FirstOrDefault(i => i.Barcode == barcode) ?? await _db.Items.FirstOrDefaultAsync(i => i.Barcode == barcode)
+                : _db.Items.Local.FirstOrDefault(i => i.Code == code) ?? await _db.Items.FirstOrDefaultAsync(i => i.Code == code));
             var isNew = item is null;
             item ??= new Item();
             var catName = Get(r, "Category");
@@ -303,6 +306,7 @@ public sealed class ItemsController : ControllerBase
                 StyleCode = Get(r, "StyleCode"),
                 Size = Get(r, "Size"), Color = Get(r, "Color"), Material = Get(r, "Material"), Model = Get(r, "Model"),
                 WarrantyMonths = Csv.To(Get(r, "WarrantyMonths"), 0),
+                ExpiryDate = item.ExpiryDate, // the file has no expiry column
                 IsActive = true,
             };
             // Rows failing Apply's checks (name, negative price, duplicate code or barcode) are
@@ -347,9 +351,9 @@ public sealed class ItemsController : ControllerBase
         // Uniqueness is checked after any auto-generation, so a generated code or barcode that
         // collides with an existing item is also rejected. The Id filter lets an item keep its own
         // values on update; a new item has Id 0, which matches no stored row.
-        if (await _db.Items.AnyAsync(x => x.Id != item.Id && x.Barcode == barcode))
+        if (await _db.Items.AnyAsync(x => x.Id != item.Id && x.Barcode == barcode) || _db.Items.Local.Any(x => x != item && x.Barcode == barcode))
             throw new AppException($"Barcode {barcode} is already used by another item.", 409);
-        if (await _db.Items.AnyAsync(x => x.Id != item.Id && x.Code == code))
+        if (await _db.Items.AnyAsync(x => x.Id != item.Id && x.Code == code) || _db.Items.Local.Any(x => x != item && x.Code == code))
             throw new AppException($"Item code {code} is already used by another item.", 409);
         item.Code = code;
         item.Barcode = barcode;

@@ -87,8 +87,8 @@ public sealed partial class ReportsController : ControllerBase
     {
         var (f, t) = Range(from, to);
         var lines = await Lines(f, t);
-        // For intra-state lines the tax is split evenly into CGST and SGST, each half rounded on
-        // its own. Inter-state tax goes wholly to IGST.
+        // For intra-state lines the tax is split into CGST and SGST: CGST is the rounded half and
+        // SGST the rest, so the two add up to the tax. Inter-state tax goes wholly to IGST.
         var byRate = lines.GroupBy(l => l.TaxRate).OrderBy(g => g.Key)
             .Select(g => new
             {
@@ -96,7 +96,7 @@ public sealed partial class ReportsController : ControllerBase
                 taxable = g.Sum(l => Sign(l.Kind) * l.Taxable),
                 tax = g.Sum(l => Sign(l.Kind) * l.Tax),
                 cgst = BillingCalculator.R2(g.Where(l => !l.InterState).Sum(l => Sign(l.Kind) * l.Tax) / 2),
-                sgst = BillingCalculator.R2(g.Where(l => !l.InterState).Sum(l => Sign(l.Kind) * l.Tax) / 2),
+                sgst = g.Where(l => !l.InterState).Sum(l => Sign(l.Kind) * l.Tax) - BillingCalculator.R2(g.Where(l => !l.InterState).Sum(l => Sign(l.Kind) * l.Tax) / 2),
                 igst = g.Where(l => l.InterState).Sum(l => Sign(l.Kind) * l.Tax),
                 total = g.Sum(l => Sign(l.Kind) * l.Total),
             }).ToList();

@@ -79,7 +79,7 @@ public sealed class UsersController : ControllerBase
         var me = User.ToActor().UserId;
 
         // Never leave the system without an active admin who can sign in.
-        var losingLastAdmin = user.Role == UserRole.Admin
+        var losingLastAdmin = user.Role == UserRole.Admin && user.IsActive
             && (input.Role != UserRole.Admin || !input.IsActive);
         // The count includes the user being edited, so a result of 1 means this is the only active
         // admin left.

@@ -236,6 +236,8 @@ public sealed class Bridge(
     {
         if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Updates must be downloaded over HTTPS.");
+        if (string.IsNullOrWhiteSpace(sha256))
+            throw new InvalidOperationException("The update has no checksum, so it cannot be verified.");
         var target = Path.Combine(Path.GetTempPath(), "TelnoMex", Path.GetFileName(new Uri(url).LocalPath));
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
