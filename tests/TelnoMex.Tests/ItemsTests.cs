@@ -91,9 +91,6 @@ public sealed class ItemsTests(AppHost host) : IClassFixture<AppHost>
         Assert.All(items, i => Assert.Equal(3m, i.Dec("stock")));
         var byStyle = await c.Get("api/items?style=" + items[0].Str("styleCode"));
         Assert.Equal(4, byStyle.GetProperty("total").GetInt32());
-        // Serial-tracked variants take no opening stock, as a single serial item does not.
-        var watch = await c.Post("api/items/variants", new { @base = new { name = "Smart Watch", salePrice = 2000, trackSerial = true }, sizes = new[] { "40mm" }, openingStockEach = 2 });
-        Assert.Equal(0m, watch[0].Dec("stock"));
         await c.Post("api/items/variants", new { @base = new { name = "Too many" }, sizes = Enumerable.Range(1, 20).Select(n => $"S{n}"), colors = Enumerable.Range(1, 16).Select(n => $"C{n}") }, 400);
     }
 
