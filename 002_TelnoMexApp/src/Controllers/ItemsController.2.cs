@@ -271,9 +271,9 @@ public sealed class ItemsController : ControllerBase
         var cats = await _db.Categories.ToListAsync();
         int created = 0, updated = 0, skipped = 0;
         // Each row is resolved by barcode when one is given and otherwise by code. A blank code
-        // with a blank barcode looks up Code == null. Nothing is saved until the loop ends, so the rows already
-        // read are looked up first, as they now stand, and a later row with the same keys updates
-        // them.
+        // with a blank barcode looks up Code == null. Nothing is saved until the loop ends, so a
+        // row that was added but not yet saved is found among the rows already read, which are
+        // looked up first, and a later row with the same keys updates it.
         for (var n = 1; n < all.Count; n++)
         {
             var r = all[n];
