@@ -2,7 +2,7 @@ using TelnoMex.Core.Domain;
 
 namespace TelnoMex.Core.Services;
 
-/// <summary>The service-layer's result of running the pure <see cref="BillCalculator"/>.
+/// <summary>The service-layer's result of running the pure <see cref="BillingCalculator"/>.
 /// Lines preserve bill order (the order items were added) so the UI's running subtotal and
 /// any Done-time validation log lines as the cashier built the bill.</summary>
 public sealed record PricedBill(

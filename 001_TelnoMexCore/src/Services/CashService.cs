@@ -65,9 +65,9 @@ public static class CashService
         var payments = await db.PartyPayments.AsNoTracking()
             .Where(p => p.Date >= from && p.Date < to && (p.Counter == counter || p.Counter == null))
             .ToListAsync();
-        var cus = payments.Where(p => p.PartyType == PartyType.Customer).ToList();
-        var cashReceipts = cus.Where(p => p.Mode == Cash).Sum(p => p.Amount);
-        var receiptsByMode = cus.GroupBy(p => p.Mode)
+        var customerPayments = payments.Where(p => p.PartyType == PartyType.Customer).ToList();
+        var cashReceipts = customerPayments.Where(p => p.Mode == Cash).Sum(p => p.Amount);
+        var receiptsByMode = customerPayments.GroupBy(p => p.Mode)
             .Select(g => new ModeTotal(g.Key, g.Sum(p => p.Amount))).ToList();
 
         var expenses = await db.Expenses.AsNoTracking()

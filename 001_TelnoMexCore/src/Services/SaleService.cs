@@ -408,7 +408,7 @@ public static class SaleService
         {
             // Points removed follow the share of NetTotal returned: 40 points on 2,000 with 500
             // returned removes 10.
-            var removed = (int)Math.Round((decimal)original.PointsEarned * ret.NetTotal / original.NetTotal, MidpointRounding.AwayFromZero);
+            var removed = (int)Math.Round(original.PointsEarned * ret.NetTotal / original.NetTotal, MidpointRounding.AwayFromZero);
             // Points removed never exceed what the customer still has, so the balance never goes
             // below zero.
             removed = Math.Min(customer.Points, removed);
@@ -462,7 +462,7 @@ public static class SaleService
             if (!item.TrackSerial || line.SerialNo is null || !serialRows.TryGetValue(FirstSerial(line.SerialNo), out var serial)) continue;
             // Cancelling a return puts the serial back as sold to the original bill.
             serial.Status = sale.Kind == SaleKind.Invoice ? SerialStatus.InStock : SerialStatus.Sold;
-            serial.SaleId = sale.Kind == SaleKind.Invoice ? (int?)null : sale.OriginalSaleId;
+            serial.SaleId = sale.Kind == SaleKind.Invoice ? null : sale.OriginalSaleId;
         }
 
         if (sale.CustomerId is > 0)
