@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using TelnoMex.App.Web;
+using TelnoMex.Core;
 using TelnoMex.Core.Data;
 using TelnoMex.Core.Licensing;
 using TelnoMex.Core.Services;
@@ -50,7 +51,7 @@ public sealed class AppController : ControllerBase
         // generic message. Local installs see the actual error text.
         return new
         {
-            product = "QuPOS",
+            product = Product.Name,
             version = AppServer.Version,
             setupCompleted = cfg.SetupCompleted,
             hosted = cfg.Hosted,
@@ -63,7 +64,7 @@ public sealed class AppController : ControllerBase
             license = status,
             purchaseUrl = "https://billing.vendor.example",
             licenseCheckoutUrl = "https://billing.vendor.example/buy/?mid=" + Uri.EscapeDataString(status.MachineId),
-            fullPrice = 1500m,
+            fullPrice = Product.LifetimePriceInr,
             lastSeenVersion = cfg.LastSeenVersion,
             device = new { cfg.Device.Theme, cfg.Device.Accent, cfg.Device.Sidebar, cfg.Device.Zoom },
         };

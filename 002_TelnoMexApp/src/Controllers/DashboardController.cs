@@ -27,7 +27,7 @@ public sealed class DashboardController(AppDbContext db) : ControllerBase
         var from       = new[] { today.AddDays(-29), monthStart.AddMonths(-1) }.Min();
 
         var sales = await db.Sales.AsNoTracking()
-            .Where(s => (int)s.Status == 1 && s.Date >= from)
+            .Where(s => s.Status == DocStatus.Completed && s.Date >= from)
             .Select(s => new DashSale(s.Id, s.Date, s.Kind, s.NetTotal,
                                       s.BillNo, s.CustomerName, s.UserName))
             .ToListAsync();
@@ -37,7 +37,7 @@ public sealed class DashboardController(AppDbContext db) : ControllerBase
         var monthSales   = sales.Where(s => s.Date >= monthStart).ToList();
         // Same span of last month as the month so far, up to day-of-month today; if last month is
         // shorter, the span stops at its end.
-        var lastSameP    = sales.Where(s =>
+        var lastSamePeriod = sales.Where(s =>
             s.Date >= monthStart.AddMonths(-1) && s.Date < monthStart &&
             s.Date <  monthStart.AddMonths(-1).AddDays(today.Day)).ToList();
 
@@ -59,7 +59,7 @@ public sealed class DashboardController(AppDbContext db) : ControllerBase
         // Lines are grouped in memory after loading; the name shown is whichever line comes first
         // for that item.
         var topItems = (await db.Sales.AsNoTracking()
-            .Where(s => (int)s.Status == 1 && s.Kind == SaleKind.Invoice && s.Date >= since)
+            .Where(s => s.Status == DocStatus.Completed && s.Kind == SaleKind.Invoice && s.Date >= since)
             .Join(db.SaleLines.AsNoTracking(),
                   s => s.Id, l => l.SaleId,
                   (_, l) => new { l.ItemId, l.ItemName, l.Qty, l.Total })
@@ -98,7 +98,7 @@ public sealed class DashboardController(AppDbContext db) : ControllerBase
         // Every payment belongs to a today sale id, so the lookup cannot miss; return bills count
         // negative so refunds reduce their payment mode.
         var kinds = todaySales.ToDictionary(s => s.Id, s => s.Kind);
-        var today_mode = payments.GroupBy(p => p.Mode).Select(g => new {
+        var todayModes = payments.GroupBy(p => p.Mode).Select(g => new {
             mode = g.Key,
             amount = g.Sum(p => kinds[p.SaleId] == SaleKind.Return ? -p.Amount : p.Amount)
         }).ToList();
@@ -111,14 +111,14 @@ public sealed class DashboardController(AppDbContext db) : ControllerBase
             },
             yesterday  = Net(yestSales),
             monthTotal = Net(monthSales),
-            monthLast  = Net(lastSameP),
+            monthLast  = Net(lastSamePeriod),
             trend,
             topItems,
             lowStock,
             lowStockCount,
             openBalance,
             itemsCount,
-            todayModes = today_mode,
+            todayModes,
             recentSales = sales.OrderByDescending(s => s.Id).Take(8).Select(s =>
                 new { id = s.Id, s.BillNo, date = s.Date, kind = s.Kind.ToString(),
                       net = s.NetTotal, customer = s.CustomerName, user = s.UserName }).ToList()

@@ -359,9 +359,9 @@ public sealed class ItemsController : ControllerBase
         item.Barcode = barcode;
         item.Name = i.Name.Trim();
         item.CategoryId = i.CategoryId is > 0 ? i.CategoryId : null;
-        item.Brand = Blank(i.Brand);
+        item.Brand = NullIfBlank(i.Brand);
         item.Unit = string.IsNullOrWhiteSpace(i.Unit) ? "Nos" : i.Unit.Trim();
-        item.Hsn = Blank(i.Hsn);
+        item.Hsn = NullIfBlank(i.Hsn);
         item.TaxRate = i.TaxRate;
         item.PurchasePrice = i.PurchasePrice;
         item.SalePrice = i.SalePrice;
@@ -371,12 +371,12 @@ public sealed class ItemsController : ControllerBase
         item.ReorderLevel = i.ReorderLevel;
         item.IsWeighed = i.IsWeighed;
         item.TrackSerial = i.TrackSerial;
-        item.StyleCode = Blank(i.StyleCode); item.Size = Blank(i.Size); item.Color = Blank(i.Color);
-        item.Material = Blank(i.Material); item.Model = Blank(i.Model);
+        item.StyleCode = NullIfBlank(i.StyleCode); item.Size = NullIfBlank(i.Size); item.Color = NullIfBlank(i.Color);
+        item.Material = NullIfBlank(i.Material); item.Model = NullIfBlank(i.Model);
         item.WarrantyMonths = Math.Max(0, i.WarrantyMonths);
         item.ExpiryDate = i.ExpiryDate;
         item.IsActive = i.IsActive;
     }
 
-    private static string? Blank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    private static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 }

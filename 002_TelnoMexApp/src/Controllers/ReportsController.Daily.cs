@@ -14,7 +14,7 @@ public sealed partial class ReportsController : ControllerBase
     {
         var (f, t) = Range(from, to);
         var live = await _db.Sales.AsNoTracking()
-            .Where(s => s.Status == TelnoMex.Core.Domain.DocStatus.Completed && s.Date >= f && s.Date < t)
+            .Where(s => s.Status == DocStatus.Completed && s.Date >= f && s.Date < t)
             .Select(s => new { s.UserName, s.Kind, s.NetTotal, card = s.Payments.Where(p => p.Mode == "Card").Sum(p => p.Amount) })
             .ToListAsync();
         // Grouping runs in memory after the query. Invoices without a user fall under "-", and
@@ -41,7 +41,7 @@ public sealed partial class ReportsController : ControllerBase
         var (f, t) = Range(from ?? DateTime.Today.AddDays(-29), to ?? DateTime.Today);
         var lines = await Lines(f, t);
         var sales = await _db.Sales.AsNoTracking()
-            .Where(s => s.Status == TelnoMex.Core.Domain.DocStatus.Completed && s.Date >= f && s.Date < t)
+            .Where(s => s.Status == DocStatus.Completed && s.Date >= f && s.Date < t)
             .Select(s => new { s.Date, s.Kind, s.NetTotal, s.TaxTotal, card = s.Payments.Where(p => p.Mode == "Card").Sum(p => p.Amount) })
             .ToListAsync();
         // Keys on the calendar day, so lookups match the midnight values of d. A missing key gives
@@ -62,9 +62,9 @@ public sealed partial class ReportsController : ControllerBase
                 count    = ss.Count(s => s.Kind == SaleKind.Invoice),
                 salesAmt = ss.Where(s => s.Kind == SaleKind.Invoice).Sum(s => s.NetTotal),
                 cardAmt  = ss.Where(s => s.Kind == SaleKind.Invoice).Sum(s => s.card),
-                netAmt   = ss.Sum(s => (decimal)Sign(s.Kind) * s.NetTotal),
-                vatAmt   = ss.Sum(s => (decimal)Sign(s.Kind) * s.TaxTotal),
-                profit   = BillingCalculator.R2(ls.Sum(l => (decimal)Sign(l.Kind) * (l.Taxable - l.Cost))),
+                netAmt   = ss.Sum(s => Sign(s.Kind) * s.NetTotal),
+                vatAmt   = ss.Sum(s => Sign(s.Kind) * s.TaxTotal),
+                profit   = BillingCalculator.R2(ls.Sum(l => Sign(l.Kind) * (l.Taxable - l.Cost))),
             });
         }
         return days;

@@ -45,7 +45,7 @@ public sealed partial class ReportsController : ControllerBase
         // One row per bill line, joined with that bill's header fields. Bills without lines drop
         // out of every table except docs, which queries Sales separately.
         var rows = await _db.Sales.AsNoTracking()
-            .Where(s => (int)s.Status == (int)DocStatus.Completed && s.Date >= f && s.Date < t)
+            .Where(s => s.Status == DocStatus.Completed && s.Date >= f && s.Date < t)
             .Join(_db.SaleLines.AsNoTracking(), s => s.Id, l => l.SaleId, (s, l) => new GstRow(
                 s.Id, s.BillNo, s.Date, s.Kind, s.OriginalSaleId,
                 s.CustomerTaxNumber, s.CustomerName, s.IsInterState, s.NetTotal,

@@ -24,12 +24,12 @@ public sealed partial class ReportsController : ControllerBase
         var all = items
             .Select(i =>
             {
-                var saleCost = i.PurchasePrice;
+                var costRate = i.PurchasePrice;
                 var saleRate = i.SalePrice;
                 // Negative stock counts as zero when valuing, so an oversold item adds nothing to
                 // the totals rather than subtracting. Each line is rounded by R2 before summing,
                 // so the totals are sums of rounded lines.
-                var lineCost = BillingCalculator.R2(Math.Max(i.Stock, 0M) * saleCost);
+                var lineCost = BillingCalculator.R2(Math.Max(i.Stock, 0M) * costRate);
                 var lineSale = BillingCalculator.R2(Math.Max(i.Stock, 0M) * saleRate);
                 return new
                 {
@@ -43,8 +43,8 @@ public sealed partial class ReportsController : ControllerBase
                     color = i.Color,
                     stock = i.Stock,
                     reorderLevel = i.ReorderLevel,
-                    costRate = saleCost,
-                    saleRate = saleRate,
+                    costRate,
+                    saleRate,
                     mrp = i.Mrp,
                     costValue = lineCost,
                     saleValue = lineSale,

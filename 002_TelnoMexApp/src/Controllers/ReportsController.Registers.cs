@@ -68,7 +68,7 @@ public async Task<object> GstSummary([FromQuery] DateTime? from, [FromQuery] Dat
 	var sales = rows.Where(s => (from == null || s.Date >= from) && (to == null || s.Date < to))
 		.ToList();
 	// With no rows, count and every sum come out as 0.
-	static object group(IEnumerable<GstMonthRow> g)
+	static object Group(IEnumerable<GstMonthRow> g)
 	{
 		var list = g.ToList();
 		return new
@@ -91,11 +91,11 @@ public async Task<object> GstSummary([FromQuery] DateTime? from, [FromQuery] Dat
 	{
 		year = x.Key.Year,
 		month = x.Key.Month,
-		data = group(x)
+		data = Group(x)
 	}).ToList();
 	return new
 	{
-		total = group(sales),
+		total = Group(sales),
 		months
 	};
 }
@@ -130,7 +130,6 @@ public async Task<IActionResult> SalesRegisterExcel([FromQuery] DateTime? from, 
 		})
 		.ToListAsync();
 	var csv = new System.Text.StringBuilder();
-	csv.Append("");
 	csv.Append("Invoice,Date,Customer,GSTIN,Taxable,Tax,Tax(18%),Tax(12%),Tax(5%),Total,Cash,Credit (A/R)\r\n");
 	// Text fields are quoted with inner quotes doubled, so commas and quotes in names stay in one
 	// cell. Payment modes other than Cash and Credit put zero in both columns.

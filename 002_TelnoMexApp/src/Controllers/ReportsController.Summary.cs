@@ -22,7 +22,7 @@ public sealed partial class ReportsController : ControllerBase
             .ToListAsync();
         var ids = sales.Select(s => s.Id).ToList();
         // Payments are loaded only for the confirmed bills and returns in the period, so payments
-        // on drafts never count.
+        // on cancelled bills never count.
         var payments = await _db.SalePayments.AsNoTracking()
             .Where(p => ids.Contains(p.SaleId))
             .Select(p => new { p.SaleId, p.Mode, p.Amount })

@@ -178,7 +178,7 @@ public sealed partial class ReportsController : ControllerBase
         var lines = await Lines(f, t);
         // Each invoice goes to the user name found on most of its lines. On a tie, the first name
         // met wins.
-        static string Who(System.Collections.Generic.IEnumerable<LineRow> g) =>
+        static string Who(IEnumerable<LineRow> g) =>
             g.Select(x => x.UserName).GroupBy(x => x).OrderByDescending(x => x.Count()).First().Key;
         // Folds lines back into one row per invoice before grouping by cashier, so invoice and
         // return counts are per sale.
@@ -235,7 +235,7 @@ public sealed partial class ReportsController : ControllerBase
         return new { today, days, count = expiring.Count, rows = expiring };
     }
 
-    private sealed partial record LineRow(int SaleId, SaleKind Kind, DateTime Date, string UserName, int ItemId,
+    private sealed record LineRow(int SaleId, SaleKind Kind, DateTime Date, string UserName, int ItemId,
         string? ItemName, string? Hsn, decimal Qty, decimal Taxable, decimal Tax, decimal Total,
         decimal Cost, decimal TaxRate, bool InterState);
 }

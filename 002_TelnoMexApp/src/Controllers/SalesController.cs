@@ -55,7 +55,7 @@ public sealed class SalesController : ControllerBase
             .Select(x => new { x.Id, x.BillNo, x.Date }).FirstOrDefaultAsync();
         // This is the customer's current balance, not the balance when the bill was made. It is
         // null when the bill has no customer or the customer row is absent.
-        var customerBalance = s.CustomerId == null ? (decimal?)null
+        var customerBalance = s.CustomerId == null ? null
             : await _db.Customers.Where(c => c.Id == s.CustomerId).Select(c => (decimal?)c.Balance).FirstOrDefaultAsync();
         return new { sale = s, returns, original, customerBalance };
     }

@@ -29,24 +29,24 @@ public sealed class SerialsController : ControllerBase
         var list = await _db.ItemSerials.AsNoTracking().Include(x => x.Item)
             .Where(x => x.SerialNo.Contains(s) || (x.SerialNo2 != null && x.SerialNo2.Contains(s)))
             .Take(20).ToListAsync();
-        var outL = new List<object>();
+        var rows = new List<object>();
         foreach (var x in list)
         {
             // One purchase and one sale query per match, so up to 40 extra round trips; a null id
             // yields a null purchase or sale.
-            var purch = x.PurchaseId == null ? null :
+            var purchase = x.PurchaseId == null ? null :
                 await _db.Purchases.AsNoTracking().Where(p => p.Id == x.PurchaseId)
                     .Select(p => new { p.Id, p.PurchaseNo, p.Date, p.SupplierName }).FirstOrDefaultAsync();
             var sale = x.SaleId == null ? null :
                 await _db.Sales.AsNoTracking().Where(v => v.Id == x.SaleId)
                     .Select(v => new { v.Id, v.BillNo, v.Date, v.CustomerName, v.CustomerPhone }).FirstOrDefaultAsync();
-            outL.Add(new
+            rows.Add(new
             {
                 id = x.Id, serialNo = x.SerialNo, serialNo2 = x.SerialNo2, status = x.Status.ToString(),
                 item = new { x.Item.Id, x.Item.Name, x.Item.Brand, x.Item.Model, x.Item.WarrantyMonths },
-                purchase = purch, sale,
+                purchase, sale,
             });
         }
-        return outL;
+        return rows;
     }
 }

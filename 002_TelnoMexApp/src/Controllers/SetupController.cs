@@ -14,7 +14,7 @@ public sealed class SetupController : ControllerBase
 
     [HttpGet("presets")]
     public object Presets()
-        => System.Linq.Enumerable.Select(BusinessPresets.All, p => new
+        => BusinessPresets.All.Select(p => new
         {
             type = p.Type,
             title = p.Title,

@@ -16,8 +16,6 @@ namespace TelnoMex.App.Desktop;
 public sealed class Bridge(
     Form form, WebView2 view, WebView2 printView)
 {
-    private readonly WebView2 _printView = printView;
-
     // One print/PDF job at a time — serialised so a double-click can't open two print dialogs.
     private readonly SemaphoreSlim _printGate = new(1, 1);
 
@@ -97,28 +95,28 @@ public sealed class Bridge(
 
         var done = new TaskCompletionSource<bool>();
         void OnNav(object? s, CoreWebView2NavigationCompletedEventArgs e) => done.TrySetResult(e.IsSuccess);
-        _printView.CoreWebView2.NavigationCompleted += OnNav;
+        printView.CoreWebView2.NavigationCompleted += OnNav;
         try
         {
-            _printView.CoreWebView2.Navigate(new Uri(file).AbsoluteUri);
+            printView.CoreWebView2.Navigate(new Uri(file).AbsoluteUri);
             if (await Task.WhenAny(done.Task, Task.Delay(15_000)) != done.Task)
                 throw new TimeoutException("The document took too long to load for printing.");
         }
-        finally { _printView.CoreWebView2.NavigationCompleted -= OnNav; }
+        finally { printView.CoreWebView2.NavigationCompleted -= OnNav; }
 
         // Give webfonts and late layout a moment to settle before measuring and printing.
-        await _printView.CoreWebView2.ExecuteScriptAsync("document.fonts ? document.fonts.status : ''");
+        await printView.CoreWebView2.ExecuteScriptAsync("document.fonts ? document.fonts.status : ''");
         await Task.Delay((int)(Num(msg, "settleMs") ?? 250));
 
         _ = Task.Delay(TimeSpan.FromMinutes(2)).ContinueWith(_ => { try { File.Delete(file); } catch { } });
 
-        var s = _printView.CoreWebView2.Environment.CreatePrintSettings();
+        var s = printView.CoreWebView2.Environment.CreatePrintSettings();
         var widthMm = Num(msg, "widthMm") ?? 210;
         double heightMm;
         if (Num(msg, "heightMm") is { } h && h > 0) heightMm = h;
         else
         {
-            var js = await _printView.CoreWebView2.ExecuteScriptAsync(
+            var js = await printView.CoreWebView2.ExecuteScriptAsync(
                 "Math.ceil(Math.max(document.documentElement.scrollHeight, document.body ? document.body.scrollHeight : 0))");
             heightMm = double.TryParse(js, out var px) ? px * 25.4 / 96 + 4 : 297;
         }
@@ -146,11 +144,11 @@ public sealed class Bridge(
 
             if (Bool(msg, "dialog"))
             {
-                _printView.CoreWebView2.ShowPrintUI(CoreWebView2PrintDialogKind.System);
+                printView.CoreWebView2.ShowPrintUI(CoreWebView2PrintDialogKind.System);
                 return new { status = "dialog" };
             }
 
-            var status = await _printView.CoreWebView2.PrintAsync(settings);
+            var status = await printView.CoreWebView2.PrintAsync(settings);
             return status switch
             {
                 CoreWebView2PrintStatus.Succeeded => new { status = "printed" },
@@ -182,7 +180,7 @@ public sealed class Bridge(
         try
         {
             var settings = await PrepareAsync(msg);
-            if (!await _printView.CoreWebView2.PrintToPdfAsync(path, settings))
+            if (!await printView.CoreWebView2.PrintToPdfAsync(path, settings))
                 throw new InvalidOperationException("Could not create the PDF.");
         }
         finally { _printGate.Release(); }
@@ -201,7 +199,7 @@ public sealed class Bridge(
         using var sfd = new SaveFileDialog
         {
             FileName = name,
-            InitialDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)),
+            InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             Filter = $"{ext.ToUpperInvariant()} file (*.{ext})|*.{ext}|All files (*.*)|*.*"
         };
         if (sfd.ShowDialog(form) != DialogResult.OK) return null;
